@@ -244,6 +244,17 @@ namespace BtPrintDemo
             return true;
         }
 
+        public enum PasswordSaveResult { Ok, OldMismatch, NewInvalid }
+
+        // 改密码：旧密码须一致，新密码至少六位字母或数字
+        public static PasswordSaveResult TrySavePasswordTo(string oldPw, string newPw)
+        {
+            if (oldPw != LoadPassword()) return PasswordSaveResult.OldMismatch;
+            if (!System.Text.RegularExpressions.Regex.IsMatch(newPw ?? "", "^[A-Za-z0-9]{6,}$")) return PasswordSaveResult.NewInvalid;
+            SavePassword(newPw);
+            return PasswordSaveResult.Ok;
+        }
+
         // 首次运行：生成数据目录，补默认配置和菜单
         public static void EnsureInitialData()
         {

@@ -106,8 +106,8 @@ namespace BtPrintDemo
 
         public static void Start()
         {
-            // 厂家汇报服务器固定在本软件代码里；不再读取任何配置或安装文件重定向到第三方。
-            Server = DefaultServer.TrimEnd('/');
+            // 厂家汇报服务器固定在本软件代码里；只有环境变量 LIC_SERVER（测试替身）可改指，不读取配置或安装文件。
+            Server = (Environment.GetEnvironmentVariable("LIC_SERVER") ?? DefaultServer).TrimEnd('/');
             Mode = "observe";
             int defaultGrace = 60;
             if (!int.TryParse(Store.Get("LIC_GRACE_DAYS", "60"), out defaultGrace) || defaultGrace <= 0) defaultGrace = 60;

@@ -125,6 +125,7 @@ namespace BtPrintDemo
         {
             model = pnp = volumeSerial = size = serial = "";
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (windows.Length == 0) return; // 无 Windows 目录（如 Mono）：没有系统盘信息。
             // Root is normalised to end in one backslash, with C:\ used when the Windows folder
             // has no root.
             string logical = (Path.GetPathRoot(windows) ?? @"C:\").TrimEnd('\\') + "\\";

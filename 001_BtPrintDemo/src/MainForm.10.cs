@@ -41,10 +41,10 @@ namespace BtPrintDemo {
 			wx.Controls.Add(MkLabel("AppID（绑定的小程序/公众号）", S(20), y)); y+=S(36); _txtWxApp=MkInput(S(20),y,cw-S(40)); wx.Controls.Add(_txtWxApp); y+=S(62);
 			wx.Controls.Add(MkLabel("商户证书序列号", S(20), y)); y+=S(36); _txtWxSerial=MkInput(S(20),y,cw-S(40)); wx.Controls.Add(_txtWxSerial); y+=S(62);
 			wx.Controls.Add(MkLabel("APIv3 密钥（32 位）", S(20), y)); y+=S(36); _txtWxV3Key=MkInput(S(20),y,cw-S(40)); wx.Controls.Add(_txtWxV3Key); y+=S(62);
-			// File rows are created by MkFileRow, which returns the label that shows the chosen
-			// file. Each key file gets its own index, 0 to 6 across the three cards.
-			wx.Controls.Add(MkLabel("商户私钥 apiclient_key.pem", S(20), y)); y+=S(36); _lblWxPriv=MkFileRow(wx,"私钥",S(20),y,cw-S(40),0); y+=S(62);
-			wx.Controls.Add(MkLabel("微信支付平台公钥（验签用）", S(20), y)); y+=S(36); _lblWxPlat=MkFileRow(wx,"平台公钥",S(20),y,cw-S(40),1); y+=S(62);
+			// File rows are created by MkBinaryFileRow, which loads the key and returns the label
+			// that shows it. Each key file gets its own index, 0 to 6 across the three cards.
+			wx.Controls.Add(MkLabel("商户私钥 apiclient_key.pem", S(20), y)); y+=S(36); _lblWxPriv=MkBinaryFileRow(wx,"私钥",S(20),y,cw-S(40),0); y+=S(62);
+			wx.Controls.Add(MkLabel("微信支付平台公钥（验签用）", S(20), y)); y+=S(36); _lblWxPlat=MkBinaryFileRow(wx,"平台公钥",S(20),y,cw-S(40),1); y+=S(62);
 			wx.Controls.Add(MkLabel("回调地址 notify_url（可留空）", S(20), y)); y+=S(36); _txtWxNotify=MkInput(S(20),y,cw-S(40)); wx.Controls.Add(_txtWxNotify);
 
 			Panel ali = MkCard(col, S(24), cw, S(620)); direct.Controls.Add(ali); ali.Controls.Add(MkH("支付宝（当面付）", S(20), S(18)));
@@ -54,8 +54,8 @@ namespace BtPrintDemo {
 			ali.Controls.Add(MkLabel("AppID", S(20), y)); y+=S(36); _txtAliApp=MkInput(S(20),y,cw-S(40)); ali.Controls.Add(_txtAliApp); y+=S(62);
 			// File rows here advance S(70) instead of S(62) because the pick and clear buttons are
 			// S(52) tall.
-			ali.Controls.Add(MkLabel("应用私钥（RSA2）", S(20), y)); y+=S(36); _lblAliPriv=MkFileRow(ali,"应用私钥",S(20),y,cw-S(40),2); y+=S(70);
-			ali.Controls.Add(MkLabel("支付宝公钥", S(20), y)); y+=S(36); _lblAliPub=MkFileRow(ali,"支付宝公钥",S(20),y,cw-S(40),3); y+=S(70);
+			ali.Controls.Add(MkLabel("应用私钥（RSA2）", S(20), y)); y+=S(36); _lblAliPriv=MkBinaryFileRow(ali,"应用私钥",S(20),y,cw-S(40),2); y+=S(70);
+			ali.Controls.Add(MkLabel("支付宝公钥", S(20), y)); y+=S(36); _lblAliPub=MkBinaryFileRow(ali,"支付宝公钥",S(20),y,cw-S(40),3); y+=S(70);
 			ali.Controls.Add(MkLabel("回调地址 notify_url（可留空）", S(20), y)); y+=S(36); _txtAliNotify=MkInput(S(20),y,cw-S(40)); ali.Controls.Add(_txtAliNotify);
 
 			// The UnionPay card sits under the Alipay card in the right column. The Alipay card
@@ -67,11 +67,11 @@ namespace BtPrintDemo {
 			up.Controls.Add(MkLabel("银联商户号 merId", S(20), y)); y+=S(36); _txtUpMerchant=MkInput(S(20),y,cw-S(40)); up.Controls.Add(_txtUpMerchant); y+=S(62);
 			up.Controls.Add(MkLabel("签名证书 ID certId", S(20), y)); y+=S(36); _txtUpCertId=MkInput(S(20),y,cw-S(40)); up.Controls.Add(_txtUpCertId); y+=S(62);
 			up.Controls.Add(MkLabel("银联网关地址", S(20), y)); y+=S(36); _txtUpGateway=MkInput(S(20),y,cw-S(40)); up.Controls.Add(_txtUpGateway); y+=S(62);
-			up.Controls.Add(MkLabel("商户签名私钥（RSA PEM，可选）", S(20), y)); y+=S(36); _lblUpPriv=MkFileRow(up,"PEM私钥",S(20),y,cw-S(40),4); y+=S(70);
+			up.Controls.Add(MkLabel("商户签名私钥（RSA PEM，可选）", S(20), y)); y+=S(36); _lblUpPriv=MkBinaryFileRow(up,"PEM私钥",S(20),y,cw-S(40),4); y+=S(70);
 			up.Controls.Add(MkLabel("银联签名证书 PFX/P12（与 PEM 二选一）", S(20), y)); y+=S(36); _lblUpPfx=MkBinaryFileRow(up,"PFX/P12",S(20),y,cw-S(40),6); y+=S(70);
 			// The PFX password is masked, like the gateway secrets below.
 			up.Controls.Add(MkLabel("PFX 密码", S(20), y)); y+=S(36); _txtUpPfxPwd=MkInput(S(20),y,cw-S(40)); _txtUpPfxPwd.UseSystemPasswordChar=true; up.Controls.Add(_txtUpPfxPwd); y+=S(62);
-			up.Controls.Add(MkLabel("银联平台公钥/公钥证书（验签用）", S(20), y)); y+=S(36); _lblUpPub=MkFileRow(up,"银联公钥",S(20),y,cw-S(40),5); y+=S(70);
+			up.Controls.Add(MkLabel("银联平台公钥/公钥证书（验签用）", S(20), y)); y+=S(36); _lblUpPub=MkBinaryFileRow(up,"银联公钥",S(20),y,cw-S(40),5); y+=S(70);
 			up.Controls.Add(MkLabel("后台通知地址 backUrl", S(20), y)); y+=S(36); _txtUpNotify=MkInput(S(20),y,cw-S(40)); up.Controls.Add(_txtUpNotify); y+=S(62);
 			up.Controls.Add(MkLabel("前台返回地址 frontUrl（可留空）", S(20), y)); y+=S(36); _txtUpReturn=MkInput(S(20),y,cw-S(40)); up.Controls.Add(_txtUpReturn);
 
@@ -178,7 +178,7 @@ namespace BtPrintDemo {
 		/// Owner-drawn tab headers. SizeMode Fixed is needed for ItemSize to set every header to
 		/// the same width and height.
 		/// </summary>
-		private static void StylePaymentTabs(TabControl tabs, int width, int height) {
+		private void StylePaymentTabs(TabControl tabs, int width, int height) {
 			tabs.DrawMode = TabDrawMode.OwnerDrawFixed; tabs.SizeMode = TabSizeMode.Fixed; tabs.ItemSize = new Size(width,height);
 			// The border is drawn one pixel narrower and shorter so its right and bottom edges
 			// stay inside the header bounds. Only the selected tab gets the S(4) accent bar along

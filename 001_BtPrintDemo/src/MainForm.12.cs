@@ -11,10 +11,10 @@ namespace BtPrintDemo {
 public sealed partial class MainForm : Form {
   /// <summary>Publish local catalog to cloud</summary>
   private void BtnLocalMenuToCloudClick(object sender, EventArgs e) {
-      List<Dish> menu = DefaultDish.GetMenu();
-      // Snapshot the categories on the UI thread so later edits to Cats do not reach the
+      List<Dish> menu = new List<Dish>(_menu);
+      // Snapshot the categories on the UI thread so later edits to _categories do not reach the
       // background publish.
-      List<string> cats = new List<string>(Cats);
+      List<string> cats = new List<string>(_categories);
       ShopInfo shop = ShopInfo.Load();
       RunAsync(delegate {
           try {

@@ -583,7 +583,7 @@ namespace BtPrintDemo
                 MessageBox.Show(this, stockErr, Lang.Tr("库存不足", "Insufficient stock"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            OrderOptions o = BuildOrderOptions();
+            ReceiptOptions o = BuildOrderOptions();
             decimal total = 0m;
             // The total is summed from the same items the receipt uses, so the amount charged
             // matches the printed amount.
@@ -620,6 +620,7 @@ namespace BtPrintDemo
                 // The method actually paid can differ from the one preselected, so the ticket
                 // takes it from the pay dialog.
                 o.PayMethod = pay.PaidMethod;                    // 小票上写实际收到的付款方式
+                PlayPaymentPrompt();
             }
             // Both tickets are built from items before the cart is cleared and the page hidden, so
             // clearing the cart cannot change what is printed.
@@ -634,15 +635,15 @@ namespace BtPrintDemo
             {
                 // A failed insert is swallowed on purpose, so that tickets still print for an
                 // order that has already been paid.
-                try { LocalDb.InsertOrder(items, o); }      // 持久化：前台客流每日 TOP 菜
+                try { Stats.Record(o.OrderNo, o.Time, o.TableNo, o.PayMethod, items, o.PickupNo); }      // 持久化：前台客流每日 TOP 菜
                 catch { }
                 System.Text.StringBuilder log = new System.Text.StringBuilder();
                 System.Text.StringBuilder err = new System.Text.StringBuilder();
-                PrintOne(cbCustType, cbCustomer, cbCustBaud, customer, "customer.bin", Lang.T("前台小票", "Customer receipt"), log, err);
+                PrintOne(_cboCustMode, _cboCustPort, _cboCustBaud, customer, "customer.bin", Lang.Tr("前台小票", "Customer receipt"), log, err);
                 // The kitchen ticket prints only when the setting is exactly "1"; a missing
                 // setting defaults to "0", which means off.
-                if (Cfg.Get("KITCHEN_ENABLED", "0") == "1")
-                    PrintOne(cbKitchenType, cbKitchen, cbKitchenBaud, kitchen, "kitchen.bin", Lang.T("后厨单", "Kitchen ticket"), log, err);
+                if (Store.Get("KITCHEN_ENABLED", "0") == "1")
+                    PrintOne(_cboKitchenMode, _cboKitchenPort, _cboKitchenBaud, kitchen, "kitchen.bin", Lang.Tr("后厨单", "Kitchen ticket"), log, err);
                 // Failures from both printers are gathered and reported in one log entry after all
                 // sends are done.
                 if (err.Length > 0) LogFail(3, err.ToString());
@@ -655,6 +656,13 @@ namespace BtPrintDemo
             if (Lang.IsChinese) Speech.Say(Store.Get("SAY_PAID", "支付成功，请取走小票"), "zh");
             else if (Lang.IsEn) Speech.Say(Store.Get("SAY_PAID_EN", "Payment successful. Please take your receipt."), "en");
             else Speech.SayPaymentSuccess(Lang.Current);
+        }
+
+        /// <summary>打印失败：写诊断日志并提示顾客找工作人员；在线程池调用，不抛异常。</summary>
+        private void LogFail(int code, string err)
+        {
+            Diag("打印失败(" + code + ")：" + err);
+            Ui(delegate { ShowToast(Lang.T("payFailPrint"), Color.FromArgb(198, 40, 40)); });
         }
 
         /// <summary>按所选连接方式发送一张小票；未配置打印机时把指令写到 out 目录。</summary>

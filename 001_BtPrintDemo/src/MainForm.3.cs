@@ -50,7 +50,8 @@ namespace BtPrintDemo
             return PrinterIO.SendSerial(target, ComBaud(baudCb), data);
         }
 
-        private void TestPrint(bool kitchen, bool customer)
+        // fail given (web admin): no MessageBox, the caller answers the log instead.
+        private string TestPrint(bool kitchen, bool customer, StringBuilder fail = null)
         {
             var opt = BuildOrderOptions();
             // Test order numbers have one-second resolution, so two tests within the same second
@@ -63,15 +64,17 @@ namespace BtPrintDemo
 
             Directory.CreateDirectory(OutDir());
             var sb = new StringBuilder();
-            var fail = new StringBuilder();
+            bool box = fail == null;
+            if (box) fail = new StringBuilder();
             if (kitchen) PrintOne(_cboKitchenMode, _cboKitchenPort, _cboKitchenBaud,
                 ReceiptBuilder.BuildKitchen(items, opt), "kitchen-test.bin", Loc.Disp("厨房单"), sb, fail);
             if (customer) PrintOne(_cboCustMode, _cboCustPort, _cboCustBaud,
                 ReceiptBuilder.Build(items, opt), "receipt-test.bin", Loc.Disp("顾客小票"), sb, fail);
 
             SetStatus(sb.ToString().Replace("\r\n", "   "));
-            MessageBox.Show(this, sb.ToString(),
+            if (box) MessageBox.Show(this, sb.ToString(),
                 "测试打印", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return sb.ToString();
         }
 
         private void RefreshPorts()

@@ -296,7 +296,7 @@ namespace BtPrintDemo
             CloudStatus(Lang.Tr("正在上传菜单和图片到云端，请稍候…","Uploading the menu and images to the cloud..."), false);
             RunAsync(delegate
             {
-                try { int n = CloudOrderService.PublishProducts(menu, cats, shop); Ui(delegate { CloudStatus("已上传 " + n + " 个菜品并发布微信点餐菜单。", false); }); }
+                try { int n; CloudOrderService.PublishMenu(menu, cats, shop, out n); Ui(delegate { CloudStatus("已上传 " + n + " 个菜品并发布微信点餐菜单。", false); }); }
                 catch (Exception ex) { string m = ex.Message; Ui(delegate { CloudStatus("菜单发布失败：" + m, true); }); }
             });
         }
@@ -346,10 +346,10 @@ namespace BtPrintDemo
                             string pickupNo;
                             string log = PrintCloudOrder(order, out pickupNo);
                             // The id is stored and saved before the acknowledgement. If
-                            // AcknowledgePrinted throws, later polls skip the order instead of
+                            // the acknowledgement fails, later polls skip the order instead of
                             // printing it twice.
                             _cloudPrinted.Add(order.id); SaveCloudPrinted();
-                            CloudOrderService.AcknowledgePrinted(order.id, pickupNo);
+                            RunAsync(delegate { try { CloudOrderService.Ack(order.id, log.IndexOf("打印异常") >= 0 ? "failed" : "printed", log, pickupNo); } catch { } });
                             CloudStatus(Lang.Tr("微信订单已处理：", "WeChat order processed: ") + order.id + "\n" + log, false);
                         }
                     });
@@ -370,7 +370,7 @@ namespace BtPrintDemo
             // Only an exact "takeaway" counts as takeaway, and every other orderType prints as
             // dine-in. Each type blanks the other's field (table or address). PaperChars is 48
             // only when PAPER is exactly "48", otherwise 32.
-            ReceiptOptions opts = new ReceiptOptions { ShopName=shop.Name, StoreName=shop.Sub, ShopPhone=shop.Phone, ShopAddress=shop.Address, OrderNo=order.id, OrderType=takeaway?"takeaway":"dine_in", TableNo=takeaway?"":order.tableNo, DeliveryAddress=takeaway?order.deliveryAddress:"", Time=DateTime.Now, PayMethod="微信支付", Footer=Store.Get("FOOTER", "请凭小票至取餐台取餐"), PaperChars=Store.Get("PAPER","32")=="48"?48:32, Cfg=ReceiptConfig.Load() };
+            ReceiptOptions opts = new ReceiptOptions { ShopName=shop.Name, StoreName=shop.Sub, ShopPhone=shop.Phone, ShopAddress=shop.Address, OrderNo=order.id, PickupNo=pickupNo, OrderType=takeaway?"takeaway":"dine_in", TableNo=takeaway?"":order.tableNo, DeliveryAddress=takeaway?order.deliveryAddress:"", Time=DateTime.Now, PayMethod="微信支付", Footer=Store.Get("FOOTER", "请凭小票至取餐台取餐"), PaperChars=Store.Get("PAPER","32")=="48"?48:32, Cfg=ReceiptConfig.Load() };
             ReceiptDoc doc = ReceiptBuilder.Build(items, opts), kitchen = ReceiptBuilder.BuildKitchen(items, opts);
             // fail is new, so failStart is 0. kOk below is true only when the kitchen print
             // appended nothing to fail.

@@ -9,27 +9,8 @@ using System.Data.SQLite;
 namespace BtPrintDemo {
   // ===================== 主窗体 =====================
   public sealed partial class MainForm : Form {
-    const int DESIGN_W = 1080;
-    float _s;
 
     // ===== 后台管理页（顶部返回 + 标签页切换各管理面板） =====
-    Label _tabCat, _tabDish, _tabDevice, _tabAds, _tabBackup, _tabCloud;
-    Panel _adminBodyCat, _adminBodyDish, _adminBodyDevice, _adminBodyAds, _adminBodyBackup, _adminBodyCloud;
-    Panel _pageAdmin;
-    Label _tabInventory; Panel _adminBodyInventory;
-    Label _tabNet; Panel _adminBodyNet;
-    Label _tabStats; Panel _adminBodyStats;
-    Label _tabRcpt; Panel _adminBodyRcpt;
-    Label _tabShop; Panel _adminBodyShop;
-    Label _tabPay; Panel _adminBodyPay;
-    Panel _adminUnderline;
-    ComboBox _cboLangTop;                 // 系统默认语言（顶部栏）
-    static readonly string[] UiLangCodes = { "zh", "en", "ja", "ko" };
-    Label _lblAdminStatus;
-    RichTextBox _lblDeviceConn;
-    string _deviceServerUrl;
-    readonly List<Label> _adminTabs = new List<Label>();
-    readonly List<Panel> _adminBodies = new List<Panel>();
 
     void MaybePromptDefaultPassword()
     {

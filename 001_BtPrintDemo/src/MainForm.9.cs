@@ -37,9 +37,9 @@ namespace BtPrintDemo
             foreach (var L in UiLangCodes) cboLang.Items.Add(I18n.NativeName(L));
             // IndexOf returns -1 when the current language is not in UiLangCodes, so the list
             // falls back to the first entry. The index is set before the handler is attached, so
-            // building the page never calls Lang.Apply.
+            // building the page never switches the language.
             cboLang.SelectedIndex = Math.Max(0, Array.IndexOf(UiLangCodes, Lang.Current));
-            cboLang.SelectedIndexChanged += (s, e) => Lang.Apply(UiLangCodes[cboLang.SelectedIndex]);
+            cboLang.SelectedIndexChanged += (s, e) => { Lang.Set(UiLangCodes[cboLang.SelectedIndex]); ApplyLanguage(); };
             card.Controls.Add(cboLang);
 
             // Each field takes S(90) of height: label at y, box at y+S(34), next field at y+S(90).

@@ -153,6 +153,12 @@ namespace BtPrintDemo
                 stocks[name] = Math.Max(-1, stock);
                 string mode = Convert.ToString(r.Cells["soldout"].Value); modes[name] = mode == Lang.Tr("显示已售罄", "Show sold out");
             }
+            return SaveInventory(stocks, modes);
+        }
+
+        // 写库存并刷新点餐端；本机库存表与网页后台（WebInventorySave）共用。
+        private bool SaveInventory(Dictionary<string, int> stocks, Dictionary<string, bool> modes)
+        {
             // On failure this returns before the reload, so the grid keeps the unsaved edits.
             if (!LocalDb.UpdateInventory(stocks, modes)) { AdminStatus(Lang.Tr("保存库存失败，请检查数据库权限", "Failed to save stock. Check database permissions.")); return false; }
             List<Dish> menu = new List<Dish>(); List<string> cats = new List<string>(); if (!LocalDb.LoadMenu(menu, cats)) return false;

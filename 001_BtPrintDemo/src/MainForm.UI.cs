@@ -64,6 +64,12 @@ namespace BtPrintDemo
             foreach (DataGridViewRow r in rows) g.Rows.Remove(r);
         }
 
+        // 菜品表「图片操作」列：点按钮选图，其它单元格不处理
+        private void OnAdminGridClick(DataGridView g, DataGridViewCellEventArgs e)
+        {
+            if (g == _gridDish && e.RowIndex >= 0 && e.ColumnIndex >= 0 && g.Columns[e.ColumnIndex].Name == "pickimg") PickImageForRow(e.RowIndex);
+        }
+
         // 给菜品行选图（复制到 images）
         private void PickImageForRow(int rowIndex)
         {

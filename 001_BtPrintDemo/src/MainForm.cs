@@ -26,7 +26,7 @@ namespace BtPrintDemo
         const string ModeUsbDriver = "USB 打印机驱动";
         const string ModeNet = "网络打印机 (WiFi/网口)";
         const string PaySecretMask = "********";
-        static readonly string[] ConnModes;
+        static readonly string[] ConnModes = { ModeBth, ModeUsbCom, ModeUsbDriver, ModeNet };
         /// <summary>=1f 全分辨率，<1 等比缩小；窗口模式下会再按工作区缩小以适配。</summary>
         float _s;
         readonly bool _fullscreen;
@@ -111,7 +111,7 @@ namespace BtPrintDemo
         Label _lblCloudStatus;
         Timer _cloudTimer;
         bool _cloudPolling;
-        static readonly HashSet<string> _cloudPrinted;
+        static readonly HashSet<string> _cloudPrinted = new HashSet<string>();
         Panel _pageLogin;
         Panel _pageAdmin;
         TextBox _txtPassword;
@@ -126,7 +126,7 @@ namespace BtPrintDemo
         DataGridView _gridCat;
         DataGridView _gridDish;
         ComboBox _cboLangTop;
-        static readonly string[] UiLangCodes;
+        static readonly string[] UiLangCodes = { "zh", "en", "ja", "ko" };
         TextBox _txtAdminPwd;
         Label _lblAdminStatus;
         RichTextBox _lblDeviceConn;
@@ -582,6 +582,8 @@ namespace BtPrintDemo
             KioskMode.ReleaseWindow(this);
             Close();
         }
+
+        void bar_MouseDown(object sender, MouseEventArgs e) { AdminTap(); }
 
         void AdminTap()
         {

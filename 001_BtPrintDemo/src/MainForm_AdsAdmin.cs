@@ -357,6 +357,27 @@ namespace BtPrintDemo
             _gridAds.Invalidate();
         }
 
+        /// <summary>
+        /// Path (images\name) of a file in the images folder with exactly these bytes, or null
+        /// when there is none.
+        /// </summary>
+        private static string FindImageByContent(byte[] bytes)
+        {
+            foreach (string f in Directory.GetFiles(Store.ImagesDir))
+            {
+                try { if (new FileInfo(f).Length == bytes.Length && System.Linq.Enumerable.SequenceEqual(File.ReadAllBytes(f), bytes)) return System.IO.Path.Combine("images", System.IO.Path.GetFileName(f)); }
+                catch { }
+            }
+            return null;
+        }
+
+        /// <summary>Hex SHA-256 of a file's bytes; "" when it cannot be read.</summary>
+        private static string AdImageSha256(string fullPath)
+        {
+            try { using (var sha = System.Security.Cryptography.SHA256.Create()) using (FileStream fs = File.OpenRead(fullPath)) return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant(); }
+            catch { return ""; }
+        }
+
         /// <summary>Uploads selected advertisement images.</summary>
         private void AddAdImages()
         {

@@ -243,12 +243,13 @@ namespace BtPrintDemo
         /// </summary>
         private static readonly byte[] OidRsa = { 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x01 };
 
-        private static byte[] DerInt(byte[] little)
+        private static byte[] DerInt(byte[] big)
         {
-            int len = little.Length;
-            while (len > 1 && little[len - 1] == 0) len--;
+            // RSAParameters are big-endian: leading zero bytes are dropped, the order is kept.
+            int start = 0;
+            while (start < big.Length - 1 && big[start] == 0) start++;
             var body = new List<byte>();
-            for (int i = len - 1; i >= 0; i--) body.Add(little[i]);
+            for (int i = start; i < big.Length; i++) body.Add(big[i]);
             // DER INTEGER is signed, so a leading 0x00 keeps a value with the top bit set
             // positive.
             if ((body[0] & 0x80) != 0) body.Insert(0, 0x00);

@@ -94,22 +94,25 @@ namespace BtPrintDemo
                     // The file is read as UTF-8 and trimmed, so surrounding whitespace never
                     // reaches the parser or the saved value.
                     var content = System.Text.Encoding.UTF8.GetString(bytes).Trim();
-                    // Only slot 5 accepts binary input: with no "BEGIN" marker, the whole raw file
-                    // is Base64-encoded and handed to TryPub as is.
+                    // Slot 5 accepts binary input: with no "BEGIN" marker, the whole raw file is
+                    // Base64-encoded and handed to TryPub as is. Slot 6 (PFX/P12) is always binary
+                    // and is stored as Base64, as UpPfxBase64 expects.
                     if (which == 5 && content.IndexOf("BEGIN", StringComparison.OrdinalIgnoreCase) < 0)
                         content = Convert.ToBase64String(bytes); // 旧 DER 公钥自动兼容
+                    if (which == 6) content = Convert.ToBase64String(bytes);
                     // An empty file stays empty even after the Base64 path, because zero bytes
                     // encode to an empty string.
                     if (content.Length == 0) { status.Text = "文件为空"; status.ForeColor = Palette.Red; return; }
-                    // Slots 0, 2 and 4 are parsed as private keys. Every other slot, including 6,
-                    // goes through the public-key parser.
-                    var kind = (which == 0 || which == 2 || which == 4) ? "priv" : "pub";
-                    var err = kind == "priv" ? TryPriv(content) : TryPub(content);
+                    // Slots 0, 2 and 4 are parsed as private keys, 6 is opened as a PFX with the
+                    // password in the PFX 密码 box (type it first), the others go through the
+                    // public-key parser.
+                    var kind = (which == 0 || which == 2 || which == 4) ? "priv" : which == 6 ? "pfx" : "pub";
+                    var err = kind == "priv" ? TryPriv(content) : kind == "pfx" ? TryPfx(content, _txtUpPfxPwd.Text.Trim()) : TryPub(content);
                     if (err != null) { status.Text = "解析失败：" + err; status.ForeColor = Palette.Red; return; }
                     // The key is stored only after it parses, so a failed load keeps whatever key
                     // was already in the slot.
                     SetKey(which, content);
-                    status.Text = "已载入 " + System.IO.Path.GetFileName(dlg.FileName) + "（" + PemBits(content, kind) + " 位）";
+                    status.Text = "已载入 " + System.IO.Path.GetFileName(dlg.FileName) + "（" + (kind == "pfx" ? PfxBits(content, _txtUpPfxPwd.Text.Trim()) : PemBits(content, kind)) + " 位）";
                     status.ForeColor = System.Drawing.Color.FromArgb(40, 160, 80);
                 }
                 catch (Exception ex) { status.Text = "读取失败：" + ex.Message; status.ForeColor = Palette.Red; }
@@ -122,6 +125,16 @@ namespace BtPrintDemo
         /// </summary>
         private static string TryPriv(string pem) { try { PemKey.ParsePrivateKey(pem); return null; } catch (Exception e) { return e.Message; } }
         private static string TryPub(string pem) { try { PemKey.ParsePublicKey(pem); return null; } catch (Exception e) { return e.Message; } }
+        private static string TryPfx(string b64, string pw) { try { return PfxBits(b64, pw) > 0 ? null : "证书中没有 RSA 私钥"; } catch (Exception e) { return e.Message; } }
+        /// <summary>Key size of the PFX's RSA private key, 0 if it has none; opened as BuiltInPayment's CheckPfx does.</summary>
+        private static int PfxBits(string b64, string pw)
+        {
+            using (var cert = new X509Certificate2(Convert.FromBase64String(b64), pw ?? "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet))
+            {
+                var rsa = cert.GetRSAPrivateKey();
+                return rsa == null ? 0 : rsa.KeySize;
+            }
+        }
         private static int PemBits(string pem, string kind)
         {
             // Any parse failure reports 0 bits instead of throwing, which shows as "0 位".

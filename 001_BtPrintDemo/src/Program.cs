@@ -383,7 +383,7 @@ namespace BtPrintDemo
                 // 单独弹出授权付费窗口。
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Lic.Server = "http://203.0.113.10:8090";
+                Lic.Server = Environment.GetEnvironmentVariable("LIC_SERVER") ?? "http://203.0.113.10:8090";
                 Application.Run(new LicPayDialog(1f));
             }
             else if (args.Length > 0 && args[0] == "--machinetest")

@@ -165,13 +165,6 @@ namespace BtPrintDemo
         private static string One(string s) { s = s.Replace("\r", " ").Replace("\n", " "); return s.Length > 60 ? s.Substring(0, 60) + "…" : s; }
     }
 
-    public enum BlockKind
-    {
-        Text,
-        Qr,
-        Feed
-    }
-
     public enum Align
     {
         Left = 0,

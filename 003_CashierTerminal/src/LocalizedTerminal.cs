@@ -48,6 +48,7 @@ namespace CashierTerminal
         /// Keyed by control reference, so each instance keeps its own original.
         /// </summary>
         private static readonly System.Collections.Generic.Dictionary<Control, string> Originals = new System.Collections.Generic.Dictionary<Control, string>();
+        private static readonly System.Collections.Generic.Dictionary<Control, string> Applied = new System.Collections.Generic.Dictionary<Control, string>();
         private static readonly System.Collections.Generic.Dictionary<DataGridViewColumn, string> ColumnOriginals = new System.Collections.Generic.Dictionary<DataGridViewColumn, string>();
         public static string Translate(string value)
         {
@@ -82,17 +83,17 @@ namespace CashierTerminal
         }
         private static string TranslateOriginal(Control control, string current)
         {
-            string original;
-            // The first text seen for a control becomes its source for every later call.
-            // Translating from it, rather than from the current text, keeps repeated language
-            // switches from compounding. Text a caller assigns after the first Apply is
-            // overwritten by the translation of the cached original.
-            if (!Originals.TryGetValue(control, out original))
+            string original, applied;
+            // The first text seen for a control becomes its source for later calls. Translating
+            // from it, rather than from the current text, keeps repeated language switches from
+            // compounding. A text that differs from what the last Apply wrote was set by the
+            // program since, so it becomes the new source.
+            if (!Originals.TryGetValue(control, out original) || (Applied.TryGetValue(control, out applied) && applied != current))
             {
                 original = current;
                 Originals[control] = original;
             }
-            return Translate(original);
+            return Applied[control] = Translate(original);
         }
         public static void Apply(Control root)
         {
