@@ -11,8 +11,8 @@ using System.Web.Script.Serialization;
 namespace CashierTerminal {
 /// <summary>
 /// Client for the kiosk's /api/cashier/* routes. The token from Login goes in X-Token on every
-/// later call. A failed call comes back as a dictionary with ok=false and msg, never as an
-/// exception.
+/// later call. A refused call (401/404) comes back as the server's dictionary with ok=false and
+/// msg; an unreachable server throws, except for Login.
 /// </summary>
 public sealed class CashierApi {
     private string _token = "";
@@ -20,7 +20,10 @@ public sealed class CashierApi {
     public CashierApi(string baseUrl) { BaseUrl = (baseUrl ?? "").TrimEnd('/'); }
 
     public Dictionary<string, object> Login(string user, string password) {
-        var r = Send("POST", "/api/cashier/login", new Dictionary<string, object> { { "username", user }, { "password", password } });
+        Dictionary<string, object> r;
+        // Login is the one call that reports an unreachable server as ok=false instead of throwing.
+        try { r = Send("POST", "/api/cashier/login", new Dictionary<string, object> { { "username", user }, { "password", password } }); }
+        catch (Exception ex) { return new Dictionary<string, object> { { "ok", false }, { "msg", ex.Message } }; }
         if (Bool(r, "ok")) _token = Str(r, "token");
         return r;
     }
@@ -37,7 +40,7 @@ public sealed class CashierApi {
 
     /// <summary>
     /// A 401 or 404 answer throws WebException; its body still holds the server's JSON (or text),
-    /// which is returned. No answer at all gives ok=false with the exception's message.
+    /// which is returned. No answer at all throws, as the callers' catch blocks expect.
     /// </summary>
     private Dictionary<string, object> Send(string method, string path, Dictionary<string, object> body) {
         var js = new JavaScriptSerializer();
@@ -53,10 +56,8 @@ public sealed class CashierApi {
             }
             using (var resp = req.GetResponse()) using (var rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) text = rd.ReadToEnd();
         } catch (WebException ex) {
-            if (ex.Response == null) return new Dictionary<string, object> { { "ok", false }, { "msg", ex.Message } };
+            if (ex.Response == null) throw;
             using (var rd = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8)) text = rd.ReadToEnd();
-        } catch (Exception ex) {
-            return new Dictionary<string, object> { { "ok", false }, { "msg", ex.Message } };
         }
         try { var d = js.Deserialize<Dictionary<string, object>>(text); if (d != null) return d; } catch { }
         return new Dictionary<string, object> { { "ok", false }, { "msg", text } };

@@ -127,9 +127,10 @@ namespace CashierTerminal {
             // does not cover the title. The dish count is hidden under 560 px.
             menuHead.Resize += delegate { int searchWidth = Math.Min(240, Math.Max(150, menuHead.Width - 170)); _search.Width = searchWidth; _search.Left = Math.Max(160, menuHead.Width - searchWidth - 8); _menuCount.Visible = menuHead.Width >= 560; };
             _dishViewport.Dock = DockStyle.Fill; _dishViewport.BackColor = CashierTheme.Page;
-            // Index 1 keeps the fill viewport behind the top-docked header in docking order, so
-            // the header's height is taken out first. The same applies to cartBody below.
-            menuCard.Controls.Add(_dishViewport); menuCard.Controls.SetChildIndex(_dishViewport, 1);
+            // Docking runs from the last child to the first, so index 0 puts the fill viewport
+            // after the top-docked header and the header's height is taken out first. The same
+            // applies to cartBody below.
+            menuCard.Controls.Add(_dishViewport); menuCard.Controls.SetChildIndex(_dishViewport, 0);
             // The dish panel is not docked and does not autoscroll. Scrolling works by moving the
             // panel inside _dishViewport with the custom scroll bars (see the ValueChanged
             // handlers). In compact mode it is a single unwrapped row.
@@ -153,7 +154,7 @@ namespace CashierTerminal {
             _cartCount.ForeColor = Color.FromArgb(125, 133, 148); _cartCount.Font = CashierTheme.Font(11, FontStyle.Bold); _cartCount.AutoSize = true; _cartCount.Location = new Point(122, 14); cartTitle.Controls.Add(_cartCount);
             var cartActions = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 100, Padding = new Padding(0, 8, 0, 0) }; cartTitle.Controls.Add(cartActions);
             var printerButton = new RoundedButton { Text = "打印机", Width = 90, Height = 34, BaseColor = Color.FromArgb(247, 248, 251), HoverColor = Color.FromArgb(238, 240, 245), TextColor = CashierTheme.Red, Radius = 9, Font = CashierTheme.Font(11, FontStyle.Bold) }; printerButton.Click += delegate { ShowPrinterSettings(); }; cartActions.Controls.Add(printerButton);
-            var cartBody = new Panel { Dock = DockStyle.Fill, AutoScroll = true }; right.Controls.Add(cartBody); right.Controls.SetChildIndex(cartBody, 1);
+            var cartBody = new Panel { Dock = DockStyle.Fill, AutoScroll = true }; right.Controls.Add(cartBody); right.Controls.SetChildIndex(cartBody, 0);
             BuildCart(cartBody);
             body.Resize += delegate { ApplyMainLayout(body, grid); };
             // Below 1200 px, the top buttons and the clock shrink so the right action strip fits

@@ -12,7 +12,7 @@ namespace System.Windows.Media
     {
         private Uri _source;
 
-        public double Volume { get; set; } = 0.5;
+        public double Volume { get; set; }
         public event EventHandler MediaEnded;
         public event EventHandler<ExceptionEventArgs> MediaFailed;
 
