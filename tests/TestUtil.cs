@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
+// The kiosk listens on fixed ports (web 8080, discovery 19091): one program run at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>Runs a program's build output from a temporary copy, as BUILD.md asks.</summary>
@@ -32,21 +35,97 @@ namespace Tests
             return dst;
         }
 
-        /// <summary>Starts DIR/EXE under mono in DIR, with output captured.</summary>
+        /// <summary>
+        /// Starts DIR/EXE under mono in DIR, with output captured (Output). Each DIR is a machine of
+        /// its own: the machine-wide folders and registry the programs write (licence anchors,
+        /// printer mirrors) lie under DIR/.machine, /usr/share/SelfOrdering bound there in a
+        /// mount namespace of the process. The kiosk reaches the licence stand-in (LicServer).
+        /// </summary>
         public static Process Start(string dir, string exe, string args, IDictionary<string, string> env = null)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, exe) + "\" " + args);
+            string m = Path.Combine(dir, ".machine");
+            foreach (var sub in new[] { "share", "home", "registry" }) Directory.CreateDirectory(Path.Combine(m, sub));
+            Directory.CreateDirectory("/usr/share/SelfOrdering");
+            var psi = new ProcessStartInfo("unshare", "-m --propagation private sh -c 'mount --bind \"$0\" /usr/share/SelfOrdering && exec mono \"$@\"' \""
+                + Path.Combine(m, "share") + "\" \"" + Path.Combine(dir, exe) + "\" " + args);
             psi.WorkingDirectory = dir;
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
+            psi.EnvironmentVariables["HOME"] = Path.Combine(m, "home");
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(m, "home", ".local", "share");
+            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(m, "home", ".config");
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(m, "registry");
+            psi.EnvironmentVariables["LIC_SERVER"] = LicServer;
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+            var p = Process.Start(psi);
+            var output = new System.Text.StringBuilder();
+            lock (Output) Output[p] = output;
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            return p;
+        }
+
+        /// <summary>What a process started by Start wrote to stdout and stderr so far.</summary>
+        static readonly Dictionary<Process, System.Text.StringBuilder> Output = new Dictionary<Process, System.Text.StringBuilder>();
+        public static string OutputOf(Process p) { lock (Output) { System.Text.StringBuilder b; if (!Output.TryGetValue(p, out b)) return ""; lock (b) return b.ToString(); } }
+
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>Starts python3 stubs/SCRIPT ARGS; the caller kills it.</summary>
+        public static Process StartStub(string script, string args)
+        {
+            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", script) + "\" " + args);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardError = true;
             var p = Process.Start(psi);
             p.OutputDataReceived += (s, e) => { };
             p.ErrorDataReceived += (s, e) => { };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             return p;
+        }
+
+        static string _licServer;
+        /// <summary>URL of the refusing licence stand-in, started once for the test run.</summary>
+        public static string LicServer
+        {
+            get
+            {
+                lock (Output)
+                {
+                    if (_licServer == null)
+                    {
+                        int port = FreePort();
+                        var p = StartStub("licence_server.py", port.ToString());
+                        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
+                        WaitPort(port);
+                        _licServer = "http://127.0.0.1:" + port;
+                    }
+                    return _licServer;
+                }
+            }
+        }
+
+        /// <summary>Waits up to 20 s until something listens on 127.0.0.1:PORT.</summary>
+        public static void WaitPort(int port)
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                try { using (var c = new System.Net.Sockets.TcpClient("127.0.0.1", port)) return; }
+                catch { System.Threading.Thread.Sleep(100); }
+            }
+            throw new TimeoutException("nothing listens on port " + port);
         }
 
         /// <summary>Runs to the end (killed after timeoutMs) and returns the exit code.</summary>
