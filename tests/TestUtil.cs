@@ -81,10 +81,13 @@ namespace Tests
             return port;
         }
 
-        /// <summary>Starts python3 stubs/SCRIPT ARGS; the caller kills it.</summary>
+        /// <summary>
+        /// Starts stubs/SCRIPT ARGS with Debian's python3 (it sees the python3-* packages .ci/run
+        /// installs); the caller kills it.
+        /// </summary>
         public static Process StartStub(string script, string args)
         {
-            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", script) + "\" " + args);
+            var psi = new ProcessStartInfo("/usr/bin/python3", "\"" + Path.Combine(Root, "stubs", script) + "\" " + args);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;

@@ -297,6 +297,7 @@ namespace BtPrintDemo
                     // place.
                     try { if (Directory.Exists(oldData)) Directory.Delete(oldData, true); } catch { }
                     try { if (Directory.Exists(oldImages)) Directory.Delete(oldImages, true); } catch { }
+                    Store.DropConfigCache();
                     Store.Set("BACKUP_LAST_RESULT", "RESTORED " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     return "恢复成功";
                 }

@@ -195,6 +195,8 @@ namespace BtPrintDemo
                 catch { return new Dictionary<string, string>(); }
             }
         }
+        // 恢复备份后丢弃缓存，下次读取换成恢复后的 settings。
+        public static void DropConfigCache() { lock (_cfgLock) { _cfgCache = null; } }
         public static bool SaveConfig(Dictionary<string, string> cfg)
         {
             if (cfg == null) return false;

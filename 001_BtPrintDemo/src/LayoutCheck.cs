@@ -44,7 +44,7 @@ namespace BtPrintDemo
             Walk(f.CheckoutPage, sb, 0); sb.AppendLine();
 
             sb.AppendLine("======== 3) 后台 - 设备设置 ========");
-            f.PrepareAdminForCheck(2); Application.DoEvents();
+            f.PrepareAdminForCheck(3); Application.DoEvents();
             Walk(f.AdminPage, sb, 0); sb.AppendLine();
 
             sb.AppendLine("======== 4) 后台登录页 ========");
@@ -60,19 +60,19 @@ namespace BtPrintDemo
             Walk(f.AdminPage, sb, 0); sb.AppendLine();
 
             sb.AppendLine("======== 7) 后台 - 营业统计 ========");
-            f.PrepareAdminForCheck(4); Application.DoEvents();
-            Walk(f.AdminPage, sb, 0); sb.AppendLine();
-
-            sb.AppendLine("======== 8) 后台 - 网络后台（含二维码）========");
-            f.PrepareAdminForCheck(3); Application.DoEvents();
-            Walk(f.AdminPage, sb, 0); sb.AppendLine();
-
-            sb.AppendLine("======== 9) 后台 - 支付设置 ========");
             f.PrepareAdminForCheck(5); Application.DoEvents();
             Walk(f.AdminPage, sb, 0); sb.AppendLine();
 
+            sb.AppendLine("======== 8) 后台 - 网络后台（含二维码）========");
+            f.PrepareAdminForCheck(4); Application.DoEvents();
+            Walk(f.AdminPage, sb, 0); sb.AppendLine();
+
+            sb.AppendLine("======== 9) 后台 - 支付设置 ========");
+            f.PrepareAdminForCheck(6); Application.DoEvents();
+            Walk(f.AdminPage, sb, 0); sb.AppendLine();
+
             sb.AppendLine("======== 10) 后台 - 广告设置 ========");
-            f.PrepareAdminForCheck(8); Application.DoEvents();
+            f.PrepareAdminForCheck(9); Application.DoEvents();
             Walk(f.AdminPage, sb, 0); sb.AppendLine();
 
             // 侧栏滚动压力

@@ -55,6 +55,7 @@ namespace BtPrintDemo
                         using (var bmp2 = new Bitmap(w2, h2))
                         {
                             dlg.DrawToBitmap(bmp2, new Rectangle(0, 0, w2, h2));
+                            DrawChildren(dlg, bmp2);
                             bmp2.Save(outPath, ImageFormat.Png);
                         }
                         dlg.Close();
@@ -83,6 +84,7 @@ namespace BtPrintDemo
                     using (var bmp2 = new Bitmap(w, h))
                     {
                         dlg.DrawToBitmap(bmp2, new Rectangle(0, 0, w, h));
+                        DrawChildren(dlg, bmp2);
                         bmp2.Save(outPath, ImageFormat.Png);
                     }
                     dlg.Close();
@@ -125,10 +127,40 @@ namespace BtPrintDemo
                 using (var bmp = new Bitmap(w, h))
                 {
                     f.DrawToBitmap(bmp, new Rectangle(0, 0, w, h));
+                    DrawChildren(f, bmp);
                     bmp.Save(outPath, ImageFormat.Png);
                 }
                 f.Close();
                 return "OK " + p + " " + w + "x" + h + " -> " + outPath;
+            }
+        }
+
+        /// <summary>
+        /// Under Mono DrawToBitmap paints the control alone, without its children; there the
+        /// visible children are painted over it, back to front, each clipped to its parent.
+        /// </summary>
+        static void DrawChildren(Control parent, Bitmap bmp)
+        {
+            if (Type.GetType("Mono.Runtime") == null) return;
+            using (Graphics g = Graphics.FromImage(bmp)) DrawChildren(parent, g);
+        }
+
+        static void DrawChildren(Control parent, Graphics g)
+        {
+            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            {
+                Control c = parent.Controls[i];
+                if (!c.Visible || c.Width <= 0 || c.Height <= 0) continue;
+                var state = g.Save();
+                g.TranslateTransform(c.Left, c.Top);
+                g.IntersectClip(new Rectangle(0, 0, c.Width, c.Height));
+                using (var b = new Bitmap(c.Width, c.Height))
+                {
+                    c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
+                    g.DrawImage(b, 0, 0);
+                }
+                DrawChildren(c, g);
+                g.Restore(state);
             }
         }
     }

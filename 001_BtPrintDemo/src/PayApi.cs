@@ -79,7 +79,7 @@ namespace BtPrintDemo
                 req.ReadWriteTimeout = 20000;
                 if (contentType != null) req.ContentType = contentType;
                 if (headers != null)
-                    foreach (var kv in headers) req.Headers[kv.Key] = kv.Value;
+                    foreach (var kv in headers) if (kv.Key == "Accept") req.Accept = kv.Value; else if (kv.Key == "User-Agent") req.UserAgent = kv.Value; else req.Headers[kv.Key] = kv.Value;
 
                 if (!string.IsNullOrEmpty(body))
                 {
@@ -176,7 +176,7 @@ namespace BtPrintDemo
             headers["Accept"] = "application/json";
             headers["User-Agent"] = "BluetoothPrinterDemo/1.0";
 
-            var r = Http("POST", "https://api.mch.weixin.qq.com" + path, body, headers, "application/json");
+            var r = Http("POST", Store.Get("PAY_WX_BASE", "https://api.mch.weixin.qq.com") + path, body, headers, "application/json");
             if (!r.Ok) { error = "HTTP " + r.Status + " " + (r.Error.Length > 0 ? r.Error : r.Body); return null; }
             var root = r.Json();
             object code;
@@ -194,7 +194,7 @@ namespace BtPrintDemo
             var headers = new Dictionary<string, string>();
             headers["Authorization"] = WxAuthorization(c.WxMchId, c.WxSerialNo, c.WxPrivateKey, "GET", path, "");
             headers["Accept"] = "application/json";
-            var r = Http("GET", "https://api.mch.weixin.qq.com" + path, null, headers, null);
+            var r = Http("GET", Store.Get("PAY_WX_BASE", "https://api.mch.weixin.qq.com") + path, null, headers, null);
             if (!r.Ok) { error = "HTTP " + r.Status + " " + (r.Error.Length > 0 ? r.Error : r.Body); return null; }
             var root = r.Json();
             object s;
@@ -225,7 +225,7 @@ namespace BtPrintDemo
             headers["Authorization"] = WxAuthorization(c.WxMchId, c.WxSerialNo, c.WxPrivateKey, "POST", path, body);
             headers["Accept"] = "application/json";
 
-            var r = Http("POST", "https://api.mch.weixin.qq.com" + path, body, headers, "application/json");
+            var r = Http("POST", Store.Get("PAY_WX_BASE", "https://api.mch.weixin.qq.com") + path, body, headers, "application/json");
             if (!r.Ok) { error = "HTTP " + r.Status + " " + (r.Error.Length > 0 ? r.Error : r.Body); return null; }
             var root = r.Json();
             object s;
@@ -258,7 +258,7 @@ namespace BtPrintDemo
             headers["Authorization"] = WxAuthorization(c.WxMchId, c.WxSerialNo, c.WxPrivateKey, "POST", path, body);
             headers["Accept"] = "application/json";
 
-            var r = Http("POST", "https://api.mch.weixin.qq.com" + path, body, headers, "application/json");
+            var r = Http("POST", Store.Get("PAY_WX_BASE", "https://api.mch.weixin.qq.com") + path, body, headers, "application/json");
             if (!r.Ok) { error = "HTTP " + r.Status + " " + (r.Error.Length > 0 ? r.Error : r.Body); return null; }
             var root = r.Json();
             var dict = new Dictionary<string, object>();
@@ -324,7 +324,7 @@ namespace BtPrintDemo
             biz["timeout_express"] = "5m";
             var p = AlipayBase(c, "alipay.trade.precreate", Json(biz));
             p["sign"] = AlipaySign(p, c.AliPrivateKey);
-            var r = Http("POST", "https://openapi.alipay.com/gateway.do", FormEncode(p), null, "application/x-www-form-urlencoded;charset=utf-8");
+            var r = Http("POST", Store.Get("PAY_ALI_GATEWAY", "https://openapi.alipay.com/gateway.do"), FormEncode(p), null, "application/x-www-form-urlencoded;charset=utf-8");
             if (!r.Ok) { error = "HTTP " + r.Status + " " + (r.Error.Length > 0 ? r.Error : r.Body); return null; }
             var root = r.Json();
             object resp;
@@ -355,7 +355,7 @@ namespace BtPrintDemo
             biz["total_amount"] = amountYuan;
             var p = AlipayBase(c, "alipay.trade.pay", Json(biz));
             p["sign"] = AlipaySign(p, c.AliPrivateKey);
-            var r = Http("POST", "https://openapi.alipay.com/gateway.do", FormEncode(p), null, "application/x-www-form-urlencoded;charset=utf-8");
+            var r = Http("POST", Store.Get("PAY_ALI_GATEWAY", "https://openapi.alipay.com/gateway.do"), FormEncode(p), null, "application/x-www-form-urlencoded;charset=utf-8");
             if (!r.Ok) { error = "HTTP " + r.Status + " " + (r.Error.Length > 0 ? r.Error : r.Body); return null; }
             var root = r.Json();
             object resp;
@@ -381,7 +381,7 @@ namespace BtPrintDemo
             biz["out_trade_no"] = outTradeNo;
             var p = AlipayBase(c, "alipay.trade.query", Json(biz));
             p["sign"] = AlipaySign(p, c.AliPrivateKey);
-            var r = Http("POST", "https://openapi.alipay.com/gateway.do", FormEncode(p), null, "application/x-www-form-urlencoded;charset=utf-8");
+            var r = Http("POST", Store.Get("PAY_ALI_GATEWAY", "https://openapi.alipay.com/gateway.do"), FormEncode(p), null, "application/x-www-form-urlencoded;charset=utf-8");
             if (!r.Ok) { error = "HTTP " + r.Status + " " + (r.Error.Length > 0 ? r.Error : r.Body); return null; }
             var root = r.Json();
             object resp;
@@ -444,7 +444,7 @@ namespace BtPrintDemo
             if (!string.IsNullOrEmpty(reason)) biz["refund_reason"] = reason;
             var p = AlipayBase(c, "alipay.trade.refund", Json(biz));
             p["sign"] = AlipaySign(p, c.AliPrivateKey);
-            var r = Http("POST", "https://openapi.alipay.com/gateway.do", FormEncode(p), null, "application/x-www-form-urlencoded;charset=utf-8");
+            var r = Http("POST", Store.Get("PAY_ALI_GATEWAY", "https://openapi.alipay.com/gateway.do"), FormEncode(p), null, "application/x-www-form-urlencoded;charset=utf-8");
             if (!r.Ok) { error = "HTTP " + r.Status + " " + (r.Error.Length > 0 ? r.Error : r.Body); return null; }
             var root = r.Json();
             object resp;

@@ -77,7 +77,9 @@ namespace BtPrintDemo
             PaidMethod = _method == null ? H("扫码支付（模拟）", "Scan to Pay (Demo)") : _method.Name;
             _s = 1f; // 支付确认弹窗固定原尺寸
             BuildUi();
-            if (startPayment) StartPay();
+            // Started once shown: the order and polling results come back through Ui(), which
+            // drops them while the window has no handle yet.
+            if (startPayment) Shown += delegate { StartPay(); };
         }
 
         // startPayment=false 时可查看弹框实际会放几张卡，而不发起支付请求。

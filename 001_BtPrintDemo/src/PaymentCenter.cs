@@ -311,7 +311,7 @@ namespace BtPrintDemo
             string paymentIntent = providerOrderId.StartsWith("pi_", StringComparison.OrdinalIgnoreCase) ? providerOrderId : "";
             if (paymentIntent.Length == 0)
             {
-                var query = HttpJson("GET", "https://api.stripe.com/v1/checkout/sessions/" + Uri.EscapeDataString(providerOrderId), headers, null, "application/x-www-form-urlencoded");
+                var query = HttpJson("GET", Get(cfg, "stripe.apiBase", "https://api.stripe.com") + "/v1/checkout/sessions/" + Uri.EscapeDataString(providerOrderId), headers, null, "application/x-www-form-urlencoded");
                 if (!Bool(query, "ok")) return Fail("Stripe 查询原订单失败：" + Str(query, "msg"));
                 var data = Obj(query, "data");
                 object pi;
@@ -328,7 +328,7 @@ namespace BtPrintDemo
             form["amount"] = Math.Round(amount * 100m, 0, MidpointRounding.AwayFromZero).ToString("0", CultureInfo.InvariantCulture);
             form["reason"] = "requested_by_customer";
             form["metadata[order_no]"] = Str(order, "orderNo");
-            var resp = HttpForm("POST", "https://api.stripe.com/v1/refunds", headers, form);
+            var resp = HttpForm("POST", Get(cfg, "stripe.apiBase", "https://api.stripe.com") + "/v1/refunds", headers, form);
             if (!Bool(resp, "ok")) return Fail("Stripe 退款失败：" + Str(resp, "msg"));
             var refund = Obj(resp, "data");
             string st = Str(refund, "status");
@@ -351,14 +351,14 @@ namespace BtPrintDemo
             string key = Get(cfg, "paddle.apiKey", "");
             string txn = Str(order, "providerOrderId");
             if (key.Length == 0 || txn.Length == 0) return Fail("Paddle 密钥或交易号缺失");
-            string baseUrl = Get(cfg, "paddle.mode", "sandbox") == "live" ? "https://api.paddle.com" : "https://sandbox-api.paddle.com";
+            string baseUrl = Get(cfg, "paddle.apiBase", Get(cfg, "paddle.mode", "sandbox") == "live" ? "https://api.paddle.com" : "https://sandbox-api.paddle.com");
             var headers = new Dictionary<string, string>();
             headers["Authorization"] = "Bearer " + key;
             headers["Paddle-Version"] = "1";
             var body = new Dictionary<string, object>();
             var resp = HttpJson("POST", baseUrl + "/transactions/" + Uri.EscapeDataString(txn) + "/refund", headers, body, "application/json");
             if (!Bool(resp, "ok")) return Fail("Paddle 退款失败：" + Str(resp, "msg"));
-            var refund = Obj(resp, "data");
+            var refund = Obj(Obj(resp, "data"), "data");
             string st = Str(refund, "status");
             var ret = new Dictionary<string, object>();
             ret["ok"] = true;
@@ -532,7 +532,7 @@ namespace BtPrintDemo
             if (providerOrderId.Length == 0 || secret.Length == 0) return Fail("Stripe 订单号或密钥缺失");
             var headers = new Dictionary<string, string>();
             headers["Authorization"] = "Bearer " + secret;
-            var resp = HttpJson("GET", "https://api.stripe.com/v1/checkout/sessions/" + Uri.EscapeDataString(providerOrderId), headers, null, "application/x-www-form-urlencoded");
+            var resp = HttpJson("GET", Get(LoadValues(), "stripe.apiBase", "https://api.stripe.com") + "/v1/checkout/sessions/" + Uri.EscapeDataString(providerOrderId), headers, null, "application/x-www-form-urlencoded");
             if (!Bool(resp, "ok")) return Fail("Stripe 查单失败：" + Str(resp, "msg"));
             var data = Obj(resp, "data");
             string status = Str(data, "payment_status");
@@ -554,13 +554,13 @@ namespace BtPrintDemo
             var cfg = LoadValues();
             string apiKey = Get(cfg, "paddle.apiKey", "");
             if (providerOrderId.Length == 0 || apiKey.Length == 0) return Fail("Paddle 订单号或密钥缺失");
-            string baseUrl = Get(cfg, "paddle.mode", "sandbox") == "live" ? "https://api.paddle.com" : "https://sandbox-api.paddle.com";
+            string baseUrl = Get(cfg, "paddle.apiBase", Get(cfg, "paddle.mode", "sandbox") == "live" ? "https://api.paddle.com" : "https://sandbox-api.paddle.com");
             var headers = new Dictionary<string, string>();
             headers["Authorization"] = "Bearer " + apiKey;
             headers["Paddle-Version"] = "1";
             var resp = HttpJson("GET", baseUrl + "/transactions/" + Uri.EscapeDataString(providerOrderId), headers, null, "application/json");
             if (!Bool(resp, "ok")) return Fail("Paddle 查单失败：" + Str(resp, "msg"));
-            var data = Obj(resp, "data");
+            var data = Obj(Obj(resp, "data"), "data");
             string status = Str(data, "status");
             bool paid = status == "completed" || status == "paid" || status == "billed";
             if (paid) MarkAggregatePaid(order, providerOrderId, status, "paddle-query");
@@ -1038,7 +1038,7 @@ namespace BtPrintDemo
             if (key.Length == 0) return Fail("请先填写 Stripe Secret Key");
             var headers = new Dictionary<string, string>();
             headers["Authorization"] = "Bearer " + key;
-            var resp = HttpJson("GET", "https://api.stripe.com/v1/balance", headers, null, "application/x-www-form-urlencoded");
+            var resp = HttpJson("GET", Get(cfg, "stripe.apiBase", "https://api.stripe.com") + "/v1/balance", headers, null, "application/x-www-form-urlencoded");
             if (!Bool(resp, "ok")) return Fail("Stripe 连接失败：" + Str(resp, "msg"));
             return Ok("Stripe 连接正常");
         }
@@ -1066,7 +1066,7 @@ namespace BtPrintDemo
             form["metadata[plan_days]"] = Str(order, "planDays");
             var headers = new Dictionary<string, string>();
             headers["Authorization"] = "Bearer " + key;
-            var resp = HttpForm("POST", "https://api.stripe.com/v1/checkout/sessions", headers, form);
+            var resp = HttpForm("POST", Get(cfg, "stripe.apiBase", "https://api.stripe.com") + "/v1/checkout/sessions", headers, form);
             if (!Bool(resp, "ok")) return Fail("Stripe 创建订单失败：" + Str(resp, "msg"));
             var data = Obj(resp, "data");
             var d = new Dictionary<string, object>();
@@ -1080,7 +1080,7 @@ namespace BtPrintDemo
         {
             string key = Get(cfg, "paddle.apiKey", "");
             if (key.Length == 0) return Fail("请先填写 Paddle API Key");
-            string baseUrl = Get(cfg, "paddle.mode", "sandbox") == "live" ? "https://api.paddle.com" : "https://sandbox-api.paddle.com";
+            string baseUrl = Get(cfg, "paddle.apiBase", Get(cfg, "paddle.mode", "sandbox") == "live" ? "https://api.paddle.com" : "https://sandbox-api.paddle.com");
             var headers = new Dictionary<string, string>();
             headers["Authorization"] = "Bearer " + key;
             headers["Paddle-Version"] = "1";
@@ -1095,7 +1095,7 @@ namespace BtPrintDemo
             string priceId = Get(cfg, "paddle.priceId", "");
             if (key.Length == 0) return Fail("请先配置 Paddle API Key");
             if (priceId.Length == 0) return Fail("请先配置 Paddle Price ID");
-            string baseUrl = Get(cfg, "paddle.mode", "sandbox") == "live" ? "https://api.paddle.com" : "https://sandbox-api.paddle.com";
+            string baseUrl = Get(cfg, "paddle.apiBase", Get(cfg, "paddle.mode", "sandbox") == "live" ? "https://api.paddle.com" : "https://sandbox-api.paddle.com");
             var itemsRow = new Dictionary<string, object>();
             itemsRow["price_id"] = priceId;
             itemsRow["quantity"] = 1;
@@ -1114,7 +1114,7 @@ namespace BtPrintDemo
             headers["Paddle-Version"] = "1";
             var resp = HttpJson("POST", baseUrl + "/transactions", headers, body, "application/json");
             if (!Bool(resp, "ok")) return Fail("Paddle 创建订单失败：" + Str(resp, "msg"));
-            var data = Obj(resp, "data");
+            var data = Obj(Obj(resp, "data"), "data");
             var checkout = Obj(data, "checkout");
             var d = new Dictionary<string, object>();
             d["ok"] = true;
@@ -1261,7 +1261,7 @@ namespace BtPrintDemo
                 string sig;
                 if (!headers.TryGetValue("paddle-signature", out sig)) return false;
                 string ts = "", h1 = "";
-                foreach (string part in sig.Split(','))
+                foreach (string part in sig.Split(',', ';'))
                 {
                     int i = part.IndexOf('=');
                     if (i <= 0) continue;

@@ -41,6 +41,8 @@ namespace BtPrintDemo
             // 带 -- 参数的自检模式不做单实例检查。
             if ((args.Length == 0 || !args[0].StartsWith("--", StringComparison.Ordinal)) && !EnsureSingleInstance())
                 return;
+            // The switches write their logs to out/ beside the exe; a fresh install has none yet.
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "out"));
             if (args.Length > 0 && args[0] == "--lictrialinit")
             {
                 Store.EnsureInitialData();
@@ -253,8 +255,6 @@ namespace BtPrintDemo
                 // result was.
                 sb.AppendLine(okZh && okEn ? "结论：中英文语音播报可用 OK" :
                     (okZh ? "结论：中文播报可用，英文播报不可用" : "结论：中文播报不可用"));
-                // WriteAllText does not create folders, so the out directory under the program
-                // folder must already exist for this log and the other out logs.
                 File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "out", "speaktest.log"), sb.ToString(), new UTF8Encoding(true));
             }
             else if (args.Length > 0 && args[0] == "--tastedemo")

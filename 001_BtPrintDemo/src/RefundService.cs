@@ -121,7 +121,7 @@ namespace BtPrintDemo
                     r = PayApi.AliRefund(PayConfig.Load(), orderNo, NewRefundNo(), requestedAmount.ToString("0.00", CultureInfo.InvariantCulture), reason, out payError);
                 else if (provider == "up")
                     r = PayApi.UpRefund(PayConfig.Load(), orderNo, ToFen(requestedAmount), reason, out payError);
-                else if (provider == "stripe" || provider == "paddle" || provider == "aggregate")
+                else if (provider == "stripe" || provider == "paddle" || provider == "aggregate" || provider == "tongshang")
                 {
                     // 新增支付渠道统一走 PaymentCenter；渠道未返回成功时记录其失败原因。
                     r = PaymentCenter.RefundPayment(orderNo, requestedAmount, reason);
