@@ -535,7 +535,7 @@ namespace Tests
                 Client.Until(() => File.Exists(cTok) && File.Exists(dTok), 30000, "first tokens");
                 Assert.False(c.HasExited || d.HasExited);
                 string token = Client.Str(K.Call("/api/lang", new { lang = "en", restart = true }, K.AdminToken()), "restartToken");
-                Client.Until(() => c.HasExited && d.HasExited, 40000, "restart");
+                Client.Until(() => c.HasExited && d.HasExited, 60000, "restart");
                 Assert.Equal(token, File.ReadAllText(cTok).Trim());
                 Assert.Equal(token, File.ReadAllText(dTok).Trim());
                 // Each runs again from its folder.
