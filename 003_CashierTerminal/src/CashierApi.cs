@@ -16,15 +16,16 @@ namespace CashierTerminal {
 /// </summary>
 public sealed class CashierApi {
     private string _token = "";
+    private string _user, _password;
     public string BaseUrl { get; private set; }
     public CashierApi(string baseUrl) { BaseUrl = (baseUrl ?? "").TrimEnd('/'); }
 
     public Dictionary<string, object> Login(string user, string password) {
         Dictionary<string, object> r;
         // Login is the one call that reports an unreachable server as ok=false instead of throwing.
-        try { r = Send("POST", "/api/cashier/login", new Dictionary<string, object> { { "username", user }, { "password", password } }); }
+        try { r = Request("POST", "/api/cashier/login", new Dictionary<string, object> { { "username", user }, { "password", password } }); }
         catch (Exception ex) { return new Dictionary<string, object> { { "ok", false }, { "msg", ex.Message } }; }
-        if (Bool(r, "ok")) _token = Str(r, "token");
+        if (Bool(r, "ok")) { _token = Str(r, "token"); _user = user; _password = password; }
         return r;
     }
     public Dictionary<string, object> State() { return Send("GET", "/api/cashier/state", null); }
@@ -38,11 +39,19 @@ public sealed class CashierApi {
     public Dictionary<string, object> Refund(string orderNo, decimal amount, string reason) { return Send("POST", "/api/cashier/refund", new Dictionary<string, object> { { "orderNo", orderNo }, { "amount", amount.ToString(CultureInfo.InvariantCulture) }, { "reason", reason } }); }
     public Dictionary<string, object> SettleOrder(string orderNo, string pay, bool printCustomer) { return Send("POST", "/api/cashier/order/settle", new Dictionary<string, object> { { "orderNo", orderNo }, { "pay", pay }, { "printCustomer", printCustomer } }); }
 
+    private Dictionary<string, object> Send(string method, string path, Dictionary<string, object> body) {
+        var r = Request(method, path, body);
+        // The kiosk keeps cashier tokens in memory, so they are gone once it restarts (a language
+        // change restarts it): the terminal signs in again with the same account and repeats the call.
+        if (r.ContainsKey("auth") && !Bool(r, "auth") && _user != null && Bool(Login(_user, _password), "ok")) r = Request(method, path, body);
+        return r;
+    }
+
     /// <summary>
     /// A 401 or 404 answer throws WebException; its body still holds the server's JSON (or text),
     /// which is returned. No answer at all throws, as the callers' catch blocks expect.
     /// </summary>
-    private Dictionary<string, object> Send(string method, string path, Dictionary<string, object> body) {
+    private Dictionary<string, object> Request(string method, string path, Dictionary<string, object> body) {
         var js = new JavaScriptSerializer();
         string text;
         try {
