@@ -314,7 +314,7 @@ namespace Tests
                 // The licence of another machine, copied onto a fresh one.
                 TrialOnOtherMachine(other);
                 Directory.CreateDirectory(moved.P("data"));
-                File.Copy(other.P("data", "license.dat"), moved.P("data", "license.dat"));
+                TestUtil.CopyFile(other.P("data", "license.dat"), moved.P("data", "license.dat"));
                 Assert.Equal(2, moved.Run("--licverify"));
                 l = Log(moved.P("data", "license-verify.log"));
                 Assert.Equal(new[] { "False", "True", "True" }, new[] { l["valid"], l["blocked"], l["tampered"] });

@@ -314,7 +314,7 @@ namespace Tests
         static string InKiosk(CrossAppDomainDelegate body)
         {
             string dir = TestUtil.CopyOutput("001_BtPrintDemo");
-            File.Copy(typeof(KioskRules).Assembly.Location, Path.Combine(dir, "Tests.dll"), true);
+            TestUtil.CopyFile(typeof(KioskRules).Assembly.Location, Path.Combine(dir, "Tests.dll"));
             AppDomain d = AppDomain.CreateDomain("kiosk-rules", null, new AppDomainSetup { ApplicationBase = dir });
             try { d.DoCallBack(body); return (string)d.GetData("result"); }
             finally { AppDomain.Unload(d); try { Directory.Delete(dir, true); } catch { } }

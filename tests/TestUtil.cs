@@ -30,7 +30,7 @@ namespace Tests
             {
                 string t = Path.Combine(dst, f.Substring(src.Length).TrimStart('/', '\\'));
                 Directory.CreateDirectory(Path.GetDirectoryName(t));
-                File.Copy(f, t);
+                CopyFile(f, t);
             }
             return dst;
         }
@@ -66,6 +66,15 @@ namespace Tests
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             return p;
+        }
+
+        /// <summary>
+        /// Copies through streams: Mono's File.Copy (sendfile) was seen to spin for good in the middle
+        /// of a file here.
+        /// </summary>
+        public static void CopyFile(string from, string to)
+        {
+            using (var i = File.OpenRead(from)) using (var o = File.Create(to)) i.CopyTo(o);
         }
 
         /// <summary>What a process started by Start wrote to stdout and stderr so far.</summary>
