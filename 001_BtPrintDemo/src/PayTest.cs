@@ -212,7 +212,7 @@ namespace BtPrintDemo
             return sb.ToString();
         }
 
-        private static byte[] Tlv(int tag, byte[] v)
+        internal static byte[] Tlv(int tag, byte[] v)
         {
             var o = new List<byte>();
             o.Add((byte)tag);
@@ -231,7 +231,7 @@ namespace BtPrintDemo
             return o.ToArray();
         }
 
-        private static byte[] Cat(params byte[][] parts)
+        internal static byte[] Cat(params byte[][] parts)
         {
             var l = new List<byte>();
             foreach (var p in parts) l.AddRange(p);

@@ -63,8 +63,8 @@ namespace BtPrintDemo
         {
             byte[] der = Decode(pem);
             if (IsPkcs8(der)) return der;
-            byte[] alg = Tlv(0x30, Cat(Tlv(0x06, OidRsa), Tlv(0x05, new byte[0])));
-            return Tlv(0x30, Cat(new byte[] { 0x02, 0x01, 0x00 }, alg, Tlv(0x04, der)));
+            byte[] alg = PayTest.Tlv(0x30, PayTest.Cat(PayTest.Tlv(0x06, OidRsa), PayTest.Tlv(0x05, new byte[0])));
+            return PayTest.Tlv(0x30, PayTest.Cat(new byte[] { 0x02, 0x01, 0x00 }, alg, PayTest.Tlv(0x04, der)));
         }
 
         /// <summary>The base64 body without the -----BEGIN/END----- lines and whitespace.</summary>
@@ -157,28 +157,6 @@ namespace BtPrintDemo
             byte[] r = new byte[length];
             Buffer.BlockCopy(u, 0, r, length - u.Length, u.Length);
             return r;
-        }
-
-        private static byte[] Tlv(int tag, byte[] v)
-        {
-            var o = new List<byte> { (byte)tag };
-            if (v.Length < 0x80) o.Add((byte)v.Length);
-            else
-            {
-                var len = new List<byte>();
-                for (int n = v.Length; n > 0; n >>= 8) len.Insert(0, (byte)n);
-                o.Add((byte)(0x80 | len.Count));
-                o.AddRange(len);
-            }
-            o.AddRange(v);
-            return o.ToArray();
-        }
-
-        private static byte[] Cat(params byte[][] parts)
-        {
-            var l = new List<byte>();
-            foreach (var p in parts) l.AddRange(p);
-            return l.ToArray();
         }
     }
 }
