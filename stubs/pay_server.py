@@ -173,8 +173,6 @@ class Handler(BaseHTTPRequestHandler):
         path = url.path
         raw = self.body() if method == "POST" else ""
         with LOCK:
-            if path == "/health":
-                return self.send(200, {"ok": True, "orders": len(ORDERS)})
             if path.startswith("/_control/"):
                 return self.control(method, path, raw)
             parts = path.strip("/").split("/", 1)

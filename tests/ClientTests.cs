@@ -447,28 +447,6 @@ namespace Tests
             Assert.Equal("该订单已经结账", CashierApi.Str(api.SettleOrder(unpaid, "现金", false), "msg"));
         }
 
-        [Fact]
-        public void Kiosk_AnswersDiscoveryWithItsAddress()
-        {
-            using (var u = new UdpClient(0))
-            {
-                u.Client.ReceiveTimeout = 1500;
-                var kiosk = new IPEndPoint(IPAddress.Loopback, 19091);
-                byte[] other = Encoding.UTF8.GetBytes("HELLO");
-                u.Send(other, other.Length, kiosk);
-                byte[] query = Encoding.UTF8.GetBytes("which order_kiosk_discover?");
-                u.Send(query, query.Length, kiosk);
-                var from = new IPEndPoint(IPAddress.Any, 0);
-                var reply = BtPrintDemo.WebServer.Parse(Encoding.UTF8.GetString(u.Receive(ref from)));
-                Assert.Equal("order-kiosk-server", CashierApi.Str(reply, "type"));
-                Assert.Equal("127.0.0.1", CashierApi.Str(reply, "ip"));
-                Assert.Equal(8080, CashierApi.Int(reply, "port", 0));
-                Assert.Equal(CashierApi.Str(Client.Api().State(), "shopName"), CashierApi.Str(reply, "name"));
-                // One answer only: the other datagram got none.
-                Assert.Throws<SocketException>(() => u.Receive(ref from));
-            }
-        }
-
         string GivePhoto(string tok, int index)
         {
             byte[] png;

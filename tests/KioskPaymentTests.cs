@@ -56,7 +56,7 @@ namespace Tests
             string keys = Path.Combine(dir, "data", "keys");
             Directory.CreateDirectory(keys);
             Directory.CreateDirectory(Path.Combine(dir, "data", "payments"));
-            string merchant = File.ReadAllText(Path.Combine(TestUtil.Root, "tests", "data", "merchant_test_key.pem"));
+            string merchant = File.ReadAllText(Path.Combine(TestUtil.Root, "tests", "KioskCheckData", "rsa-pkcs8.pem"));
             string upPublic;
             using (var wc = new WebClient()) upPublic = wc.DownloadString(Stub + "/_control/up_public.pem");
             var cfg = new List<string>();

@@ -43,7 +43,15 @@ namespace Tests
             c.Open();
             return c;
         }
-        static long Scalar(Kiosk k, string sql) { using (var c = Db(k)) using (var cmd = new SQLiteCommand(sql, c)) return Convert.ToInt64(cmd.ExecuteScalar()); }
+        /// <summary>A count; VALUES bind to @p0, @p1, … in SQL.</summary>
+        static long Scalar(Kiosk k, string sql, params object[] values)
+        {
+            using (var c = Db(k)) using (var cmd = new SQLiteCommand(sql, c))
+            {
+                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                return Convert.ToInt64(cmd.ExecuteScalar());
+            }
+        }
 
         /// <summary>The settings table as the kiosk reads it (values decrypted with its ConfigCrypto).</summary>
         static Dictionary<string, string> Settings(Kiosk k)
@@ -54,25 +62,6 @@ namespace Tests
             return d;
         }
 
-        // ---- windows on the test's X display (xdotool) ----
-        static string Sh(string file, string args)
-        {
-            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
-            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
-        }
-        /// <summary>Names of the visible X windows (Mono gives each control a window named by its text).</summary>
-        static string[] Windows() { return Sh("xdotool", "search --onlyvisible --name '' getwindowname %@").Split('\n'); }
-        static void WaitWindows(Process p, params string[] names)
-        {
-            for (int i = 0; i < 100 && !names.All(Windows().Contains); i++) { Assert.False(p.HasExited, TestUtil.OutputOf(p)); Thread.Sleep(300); }
-            Assert.True(names.All(Windows().Contains), "windows: " + string.Join("|", Windows()));
-        }
-        static void Click(string name)
-        {
-            foreach (var id in Sh("xdotool", "search --onlyvisible --name ''").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
-                if (Sh("xdotool", "getwindowname " + id).TrimEnd('\n') == name) { Sh("xdotool", "mousemove --window " + id + " 5 5 click 1"); return; }
-            throw new Exception("no window " + name);
-        }
         static void Exits(Process p) { Assert.True(p.WaitForExit(20000), "still running"); Assert.Equal(0, p.ExitCode); }
 
         [Fact]
@@ -112,7 +101,7 @@ namespace Tests
                 Assert.Equal("True", l["saved"]);
                 Assert.Equal("1", l["orders"]);
                 Assert.StartsWith("DBTEST", l["no"]);
-                Assert.Equal(1, Scalar(k, "SELECT COUNT(*) FROM orders WHERE order_no='" + l["no"] + "' AND total='2.46'"));
+                Assert.Equal(1, Scalar(k, "SELECT COUNT(*) FROM orders WHERE order_no=@p0 AND total='2.46'", l["no"]));
             }
         }
 
@@ -146,6 +135,27 @@ namespace Tests
                 string made = names.Single(n => !n.EndsWith("-010101.zip"));
                 Assert.Contains("data/orderkiosk.db", Encoding.ASCII.GetString(File.ReadAllBytes(k.P("backups", made))));
                 Assert.Equal(7, Directory.GetFiles(k.P("backups"), "auto-backup-*.zip").Length);
+            }
+            // Every 3 days, set through the phone admin page's /api/backup/settings: the last auto
+            // backup, two days ago, is recent enough and --backuptest makes no new one.
+            using (var k = new Kiosk())
+            {
+                using (var p = TestUtil.Start(k.Dir, Exe, ""))
+                using (var wc = new System.Net.WebClient { Encoding = Encoding.UTF8 })
+                {
+                    try
+                    {
+                        TestUtil.WaitPort(8080);
+                        wc.Headers["X-Token"] = WebServer.Str(WebServer.Parse(wc.UploadString("http://127.0.0.1:8080/api/login", "{\"password\":\"123456\"}")), "token");
+                        Assert.True(WebServer.Bool(WebServer.Parse(wc.UploadString("http://127.0.0.1:8080/api/backup/settings", "{\"days\":3}")), "ok"));
+                    }
+                    finally { p.Kill(); p.WaitForExit(); }
+                }
+                Func<string[]> made = () => Directory.GetFiles(k.P("backups"), "auto-backup-*.zip").Where(f => !f.EndsWith("-010101.zip")).OrderBy(f => f).ToArray();
+                var before = made();
+                Assert.Equal(0, k.Run("--backuptest " + k.P("b.log")));
+                Assert.Equal("autoDays=3", File.ReadAllLines(k.P("b.log"))[0]);
+                Assert.Equal(before, made());
             }
         }
 
@@ -200,11 +210,10 @@ namespace Tests
             using (var k = new Kiosk())
             using (var p = TestUtil.Start(k.Dir, Exe, "--seedstats 2 3"))
             {
-                WaitWindows(p, "演示数据", "OK");
-                Click("OK");
+                TestUtil.Click(TestUtil.WaitWindows(p, "演示数据", "OK"), "OK");
                 Exits(p);
                 Assert.InRange(Scalar(k, "SELECT COUNT(*) FROM orders"), 2, 10);
-                Assert.Equal(0, Scalar(k, "SELECT COUNT(*) FROM orders WHERE order_time < '" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + "'"));
+                Assert.Equal(0, Scalar(k, "SELECT COUNT(*) FROM orders WHERE order_time < @p0", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd")));
             }
         }
 
@@ -217,8 +226,7 @@ namespace Tests
                 Assert.Equal(1, Scalar(k, "SELECT COUNT(*) FROM orders"));
                 using (var p = TestUtil.Start(k.Dir, Exe, "--clearstats"))
                 {
-                    WaitWindows(p, "完成", "OK");
-                    Click("OK");
+                    TestUtil.Click(TestUtil.WaitWindows(p, "完成", "OK"), "OK");
                     Exits(p);
                 }
                 Assert.Equal(0, Scalar(k, "SELECT COUNT(*) FROM orders"));
@@ -246,9 +254,9 @@ namespace Tests
             using (var k = new Kiosk())
             using (var p = TestUtil.Start(k.Dir, Exe, "--tastedemo"))
             {
-                WaitWindows(p, "宫保鸡丁", "清淡", "微辣", "中辣", "特辣", "取消");
+                var w = TestUtil.WaitWindows(p, "宫保鸡丁", "清淡", "微辣", "中辣", "特辣", "取消");
                 Assert.False(File.Exists(k.P("out", "tastedemo.log")));
-                Click("微辣");
+                TestUtil.Click(w, "微辣");
                 Exits(p);
                 Assert.StartsWith("OK", File.ReadAllText(k.P("out", "tastedemo.log")));
             }
@@ -260,7 +268,7 @@ namespace Tests
             using (var k = new Kiosk())
             using (var p = TestUtil.Start(k.Dir, Exe, "--toastdemo"))
             {
-                try { WaitWindows(p, "已选 4 件", "¥116.00", "支付成功 · 小票已打印，请取走小票并凭票取餐"); }
+                try { TestUtil.WaitWindows(p, "已选 4 件", "¥116.00", "支付成功 · 小票已打印，请取走小票并凭票取餐"); }
                 finally { try { p.Kill(); } catch { } p.WaitForExit(); }
             }
         }

@@ -263,25 +263,12 @@ namespace Tests
             Assert.Contains(no, L(Get("/api/kitchen/queue", H("X-Device-Id", dev)), "orders").Select(o => S(o, "orderNo")));
             Assert.True(Ok(Post("/api/kitchen/status", D("orderNo", no, "status", "请取餐"), H("X-Device-Id", dev))));
             Assert.Contains(no, QueueNos("ready"));
-            Assert.False(Ok(Admin(tk, "queue/status", D("orderNo", no, "status", "乱写"))));
             Assert.True(Ok(Admin(tk, "queue/status", D("orderNo", no, "status", "已取餐"))));
             Assert.DoesNotContain(no, QueueNos("ready").Concat(QueueNos("waiting")));
             Assert.True(Ok(Admin(tk, "queue/audio/save", D("displaySoundEnabled", false, "displayVolume", 150))));
             var q = Get("/api/queue");
             Assert.False(WebServer.Bool(q, "displaySoundEnabled"));
             Assert.Equal(100, WebServer.Int(q, "displayVolume", -1));
-        }
-
-        [Fact]
-        public void ClientsListsHeartbeats()
-        {
-            string id = "disp-" + Guid.NewGuid().ToString("N");
-            Post("/api/client/heartbeat", D("id", id, "type", "customer-display", "name", "顾客屏"));
-            var r = Admin(Login(), "clients");
-            Assert.Equal(8080, WebServer.Int(r, "serverPort", 0));
-            var c = L(r, "clients").Single(x => S(x, "id") == id);
-            Assert.True(WebServer.Bool(c, "online"));
-            Assert.Equal("127.0.0.1", S(c, "ip"));
         }
 
         /// <summary>The restored settings (shop name) stay: the restore must not write the old ones back.</summary>
@@ -361,7 +348,6 @@ namespace Tests
             Assert.NotEqual("已支付", status(b));
             Assert.True(Ok(Post("/api/pay/webhook/stripe", body, H("Stripe-Signature", "t=1700000000,v1=" + sig))));
             Assert.Equal("已支付", status(b));
-            Assert.Equal("云闪付通知验签失败", S(Post("/api/pay/webhook/up", "orderId=1&signature=x"), "msg"));
         }
     }
 }

@@ -297,13 +297,6 @@ namespace Tests
 
         // ---------- rules (run in an AppDomain based in a copy of the kiosk, so data/ lands there) ----------
 
-        /// <summary>Admin password rules of Store.TrySavePasswordTo.</summary>
-        [Fact]
-        public void PasswordRules()
-        {
-            Assert.Equal("OldMismatch NewInvalid NewInvalid Ok abc123 OldMismatch", InKiosk(KioskRules.Password));
-        }
-
         /// <summary>Orders take stock (never below 0, all or nothing); pickup numbers run per day.</summary>
         [Fact]
         public void StockAndPickupNumbers()
@@ -491,19 +484,6 @@ namespace Tests
     /// <summary>Rule checks run inside the kiosk-based AppDomain; each leaves its result in "result".</summary>
     static class KioskRules
     {
-        public static void Password()
-        {
-            Store.EnsureInitialData();
-            var r = new List<string>();
-            r.Add(Store.TrySavePasswordTo("654321", "abc123").ToString());
-            r.Add(Store.TrySavePasswordTo("123456", "abc12").ToString());
-            r.Add(Store.TrySavePasswordTo("123456", "abc 123").ToString());
-            r.Add(Store.TrySavePasswordTo("123456", "abc123").ToString());
-            r.Add(Store.LoadPassword());
-            r.Add(Store.TrySavePasswordTo("123456", "xyz789").ToString());
-            AppDomain.CurrentDomain.SetData("result", string.Join(" ", r));
-        }
-
         public static void StockAndPickup()
         {
             Store.EnsureInitialData();

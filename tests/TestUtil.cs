@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
 
 // The kiosk listens on fixed ports (web 8080, discovery 19091): one program run at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -138,6 +142,32 @@ namespace Tests
                 catch { System.Threading.Thread.Sleep(100); }
             }
             throw new TimeoutException("nothing listens on port " + port);
+        }
+
+        // ---- windows on the test's X display (xdotool; Mono gives each control a window named by its text) ----
+        public static string Sh(string file, string args)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
+        }
+        /// <summary>Visible X windows: id → name.</summary>
+        public static Dictionary<string, string> Windows()
+        {
+            var d = new Dictionary<string, string>();
+            foreach (var id in Sh("xdotool", "search --onlyvisible --name ''").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                d[id] = Sh("xdotool", "getwindowname " + id).TrimEnd('\n');
+            return d;
+        }
+        public static Dictionary<string, string> WaitWindows(Process p, params string[] names)
+        {
+            var w = Windows();
+            for (int i = 0; i < 150 && !names.All(w.ContainsValue); i++) { Assert.False(p.HasExited, OutputOf(p)); Thread.Sleep(300); w = Windows(); }
+            Assert.True(names.All(w.ContainsValue), "windows: " + string.Join("|", w.Values));
+            return w;
+        }
+        public static void Click(Dictionary<string, string> windows, string name)
+        {
+            Sh("xdotool", "mousemove --window " + windows.First(kv => kv.Value == name).Key + " 5 5 click 1");
         }
 
         /// <summary>Runs to the end (killed after timeoutMs) and returns the exit code.</summary>

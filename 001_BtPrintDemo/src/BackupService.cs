@@ -154,8 +154,8 @@ namespace BtPrintDemo
 
         /// <summary>
         /// Old auto copies are pruned even when auto backup is off (0). A missing or unparseable
-        /// last date triggers a backup now. Otherwise at most one runs per calendar day. Failures
-        /// are recorded as FAILED and never thrown.
+        /// last date triggers a backup now. Otherwise the next one runs once the set number of days
+        /// has passed since the last one's date. Failures are recorded as FAILED and never thrown.
         /// </summary>
         public static void AutoBackupIfDue()
         {
@@ -169,7 +169,7 @@ namespace BtPrintDemo
                 try { CreateAutoBackup(); } catch { Store.Set("BACKUP_LAST_RESULT", "FAILED"); }
                 return;
             }
-            if (last.Date >= DateTime.Today) return;
+            if (last.Date.AddDays(days) > DateTime.Today) return;
             try { CreateAutoBackup(); } catch { Store.Set("BACKUP_LAST_RESULT", "FAILED"); }
         }
 

@@ -3,10 +3,7 @@ namespace BtPrintDemo
     // 授权记录（data/license.dat，经 ConfigCrypto 加密的 JSON）。
     public sealed class LicenseToken
     {
-        /// <summary>
-        /// Nothing sets Version; LicenseGuard rejects a record whose Version is not 1.
-        /// </summary>
-        public int Version = 1;
+        public int Version = 1;         // 记录格式，LicenseGuard 只认 1
         public string LicenseId;
         public string MachineCode;
         public string TrialStartedAt;

@@ -50,7 +50,8 @@ namespace BtPrintDemo
             return PrinterIO.SendSerial(target, ComBaud(baudCb), data);
         }
 
-        // fail given (web admin): no MessageBox, the caller answers the log instead.
+        // Without fail the result is shown in a box. With fail (web admin) no box is shown; failures
+        // are added to fail and the caller answers them.
         private string TestPrint(bool kitchen, bool customer, StringBuilder fail = null)
         {
             var opt = BuildOrderOptions();

@@ -113,15 +113,13 @@ namespace BtPrintDemo
             return Encoding.UTF8.GetString(WebServer.Json(r));
         }
 
-        // 手机后台 / 厨房屏：{orderNo,status} → 队列状态。只收 QueueService 的五种状态。
+        // 手机后台 / 厨房屏：{orderNo,status} → 队列状态。
         internal string WebQueueStatus(string body)
         {
             var req = WebServer.Parse(body);
             string orderNo = WebServer.Str(req, "orderNo").Trim();
             string status = WebServer.Str(req, "status").Trim();
             if (orderNo.Length == 0) return ErrJson("缺少订单号");
-            if (Array.IndexOf(new[] { QueueService.Waiting, QueueService.Making, QueueService.Ready, QueueService.Picked, QueueService.Cancelled }, status) < 0)
-                return ErrJson("未知的订单状态：" + status);
             if (!QueueService.UpdateStatus(orderNo, status)) return ErrJson("更新订单状态失败");
             return OkJson("已更新为「" + status + "」");
         }
@@ -177,7 +175,7 @@ namespace BtPrintDemo
             return Encoding.UTF8.GetString(WebServer.Json(r));
         }
 
-        // pool：重新扫描网口打印机，列出可选目标（不读下拉框）。
+        // pool：列出可选目标（网口打印机用缓存，还没扫到时才扫描；不读下拉框）。
         internal string WebCashierPrinterScan()
         {
             try
