@@ -287,8 +287,8 @@ namespace BtPrintDemo
                     }
                     catch
                     {
-                        try { if (Directory.Exists(currentData)) Directory.Delete(currentData, true); } catch { }
-                        try { if (Directory.Exists(currentImages)) Directory.Delete(currentImages, true); } catch { }
+                        try { if (movedData && Directory.Exists(currentData)) Directory.Delete(currentData, true); } catch { }
+                        try { if (movedImages && Directory.Exists(currentImages)) Directory.Delete(currentImages, true); } catch { }
                         try { if (movedData && Directory.Exists(oldData)) Directory.Move(oldData, currentData); } catch { }
                         try { if (movedImages && Directory.Exists(oldImages)) Directory.Move(oldImages, currentImages); } catch { }
                         throw;
