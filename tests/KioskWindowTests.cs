@@ -81,6 +81,7 @@ namespace Tests
         [Fact]
         public void K33_CheckoutPaysRecordsAndPrints()
         {
+            Assert.Equal("wx", InKiosk(KioskRules.PaymentChoice));
             int port = TestUtil.FreePort();
             string jobs = Path.Combine(Path.GetTempPath(), "kioskprn_" + Guid.NewGuid().ToString("N"));
             var printer = TestUtil.StartStub("printer_server.py", "\"" + jobs + "\" " + port);
@@ -501,6 +502,30 @@ namespace Tests
             r.Add(Stats.Record("R3", DateTime.Now.AddDays(-1), "T", "现金", items(1), "A050").ToString());
             r.Add(QueueService.NextPickupNo());
             AppDomain.CurrentDomain.SetData("result", string.Join(" ", r));
+        }
+
+        /// <summary>The payment choice follows the radio tapped last, also one tapped before.</summary>
+        public static void PaymentChoice()
+        {
+            var options = new List<PaymentMethodOption> { new PaymentMethodOption { Id = "wx", Name = "微信支付", Group = "cn" }, new PaymentMethodOption { Id = "ali", Name = "支付宝", Group = "cn" } };
+            using (var d = new PaymentMethodDialog(options, 38m))
+            {
+                d.Show();
+                var radios = All(d).OfType<System.Windows.Forms.RadioButton>().ToList();
+                foreach (int i in new[] { 0, 1, 0 }) Tap(radios[i]);
+                Tap(All(d).First(c => c is RoundButton && c.Text == "继续支付"));
+                AppDomain.CurrentDomain.SetData("result", d.SelectedOption == null ? "" : d.SelectedOption.Id);
+            }
+        }
+
+        static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control root)
+        {
+            return root.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        }
+
+        static void Tap(System.Windows.Forms.Control c)
+        {
+            typeof(System.Windows.Forms.Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
         }
 
         static int Stock(string name)

@@ -117,15 +117,11 @@ namespace BtPrintDemo
         }
         static void WriteKey(string name,string content)
         {
-            try
-            {
-                string p=Path.Combine(KeysDir,name);
-                // Empty content deletes the file rather than writing an empty one. A key cleared
-                // in the form therefore loads back as "".
-                if (string.IsNullOrEmpty(content)) { if (File.Exists(p)) File.Delete(p); return; }
-                File.WriteAllText(p,content,new UTF8Encoding(false));   // 私钥文件不带 BOM
-            }
-            catch { }
+            string p=Path.Combine(KeysDir,name);
+            // Empty content deletes the file rather than writing an empty one. A key cleared in
+            // the form therefore loads back as "". A failed write or delete reaches Save's catch.
+            if (string.IsNullOrEmpty(content)) { if (File.Exists(p)) File.Delete(p); return; }
+            File.WriteAllText(p,content,new UTF8Encoding(false));   // 私钥文件不带 BOM
         }
 
         /// <summary>校验——所有渠道都填完才算真正可打开</summary>
@@ -590,6 +586,7 @@ namespace BtPrintDemo
                 bool selected = pair.Key.Id==id;
                 pair.Value.BackColor = selected ? Palette.RedSoft : Color.White;
                 pair.Value.BorderStyle = selected ? BorderStyle.FixedSingle : BorderStyle.None;
+                foreach (Control c in pair.Value.Controls) { var rb = c as RadioButton; if (rb!=null) rb.Checked = selected; }
             }
             // The null check means Select cannot fail if it runs before the footer exists.
             if (_confirm!=null)
