@@ -178,8 +178,8 @@ namespace BtPrintDemo
         public static Dictionary<string, string> LoadConfig()
         {
             // The first call loads from SQLite and runs the printer restore. Every call returns a
-            // copy, so callers may change it freely. If an exception occurs, the cache stays null
-            // and the next call tries again.
+            // copy, so callers may change it freely. If an exception occurs, the cache stays null,
+            // the next call tries again, and the empty config returned is one SaveConfig refuses.
             lock (_cfgLock)
             {
                 try
@@ -192,14 +192,16 @@ namespace BtPrintDemo
                     }
                     return new Dictionary<string, string>(_cfgCache);
                 }
-                catch { return new Dictionary<string, string>(); }
+                catch { return new UnreadConfig(); }
             }
         }
+        // 读取失败时的空配置：存回去会清掉库里全部设置，所以 SaveConfig 不存它。
+        sealed class UnreadConfig : Dictionary<string, string> { }
         // 恢复备份后丢弃缓存，下次读取换成恢复后的 settings。
         public static void DropConfigCache() { lock (_cfgLock) { _cfgCache = null; } }
         public static bool SaveConfig(Dictionary<string, string> cfg)
         {
-            if (cfg == null) return false;
+            if (cfg == null || cfg is UnreadConfig) return false;
             try
             {
                 // Refreshes both printer backup files on every save, even when only an unrelated
