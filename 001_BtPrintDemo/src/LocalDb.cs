@@ -904,7 +904,7 @@ namespace BtPrintDemo
                     cmd.Parameters.AddWithValue("@no", orderNo ?? "");
                     object v = cmd.ExecuteScalar();
                     decimal amount;
-                    decimal.TryParse(Convert.ToString(v), NumberStyles.Float, CultureInfo.InvariantCulture, out amount);
+                    decimal.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out amount);
                     return amount;
                 }
             }
