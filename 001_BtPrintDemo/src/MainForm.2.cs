@@ -629,24 +629,27 @@ namespace BtPrintDemo
             HidePages();
             ClearCart();
             ShowToast(Lang.T("payPrinting", ReceiptBuilder.Money(total)), Color.FromArgb(38, 42, 52));
-            // Saving and printing run off the UI thread, so the screen is free for the next guest
-            // while the printers work.
+            // Saving runs off the UI thread; printing is handed back to the UI thread, which owns
+            // the printer selection controls.
             RunAsync(delegate
             {
                 // A failed insert is swallowed on purpose, so that tickets still print for an
                 // order that has already been paid.
                 try { Stats.Record(o.OrderNo, o.Time, o.TableNo, o.PayMethod, items, o.PickupNo); }      // 持久化：前台客流每日 TOP 菜
                 catch { }
-                System.Text.StringBuilder log = new System.Text.StringBuilder();
-                System.Text.StringBuilder err = new System.Text.StringBuilder();
-                PrintOne(_cboCustMode, _cboCustPort, _cboCustBaud, customer, "customer.bin", Lang.Tr("前台小票", "Customer receipt"), log, err);
-                // The kitchen ticket prints only when the setting is exactly "1"; a missing
-                // setting defaults to "0", which means off.
-                if (Store.Get("KITCHEN_ENABLED", "0") == "1")
-                    PrintOne(_cboKitchenMode, _cboKitchenPort, _cboKitchenBaud, kitchen, "kitchen.bin", Lang.Tr("后厨单", "Kitchen ticket"), log, err);
-                // Failures from both printers are gathered and reported in one log entry after all
-                // sends are done.
-                if (err.Length > 0) LogFail(3, err.ToString());
+                Ui(delegate
+                {
+                    System.Text.StringBuilder log = new System.Text.StringBuilder();
+                    System.Text.StringBuilder err = new System.Text.StringBuilder();
+                    PrintOne(_cboCustMode, _cboCustPort, _cboCustBaud, customer, "customer.bin", Lang.Tr("前台小票", "Customer receipt"), log, err);
+                    // The kitchen ticket prints only when the setting is exactly "1"; a missing
+                    // setting defaults to "0", which means off.
+                    if (Store.Get("KITCHEN_ENABLED", "0") == "1")
+                        PrintOne(_cboKitchenMode, _cboKitchenPort, _cboKitchenBaud, kitchen, "kitchen.bin", Lang.Tr("后厨单", "Kitchen ticket"), log, err);
+                    // Failures from both printers are gathered and reported in one log entry after
+                    // all sends are done.
+                    if (err.Length > 0) LogFail(3, err.ToString());
+                });
             });
         }
 
@@ -658,7 +661,7 @@ namespace BtPrintDemo
             else Speech.SayPaymentSuccess(Lang.Current);
         }
 
-        /// <summary>打印失败：写诊断日志并提示顾客找工作人员；在线程池调用，不抛异常。</summary>
+        /// <summary>打印失败：写诊断日志并提示顾客找工作人员；不抛异常。</summary>
         private void LogFail(int code, string err)
         {
             Diag("打印失败(" + code + ")：" + err);
