@@ -25,15 +25,23 @@ namespace BtPrintDemo
             if (mode == 2)
             {
                 string s = Convert.ToString(targetCb.SelectedItem);
-                return string.IsNullOrEmpty(s) ? null : s;
+                return string.IsNullOrEmpty(s) ? null : RawPrinterName(s);
             }
             if (mode == 3)
             {
                 string s = (targetCb.Text ?? "").Trim();
-                return s.Length == 0 ? null : s;
+                return s.Length == 0 ? null : RawPrinterName(s);
             }
             var info = targetCb.SelectedItem as ComPortInfo;
             return info == null ? null : info.Name;
+        }
+
+        // 由显示名找回 Windows 打印机的原始名称，找不到时原样返回
+        private static string RawPrinterName(string shown)
+        {
+            foreach (string p in PrinterIO.WindowsPrinters())
+                if (PrinterDisplayName(p) == shown) return p;
+            return shown;
         }
 
         // 按当前模式把一张单据发出去，返回 null 表示成功，否则是错误信息
@@ -146,7 +154,7 @@ namespace BtPrintDemo
                 if (!string.IsNullOrEmpty(prefer))
                 {
                     for (int i = 0; i < targetCb.Items.Count; i++)
-                        if (Convert.ToString(targetCb.Items[i]) == prefer) { sel = i; break; }
+                        if (Convert.ToString(targetCb.Items[i]) == PrinterDisplayName(prefer)) { sel = i; break; }
                 }
                 if (targetCb.Items.Count > 0) targetCb.SelectedIndex = sel;
                 return;
@@ -163,7 +171,7 @@ namespace BtPrintDemo
                     // in the box. A matching item then takes over as the selection.
                     targetCb.Text = prefer;                       // IP 可能不在扫描结果里，直接塞进编辑框
                     for (int i = 0; i < targetCb.Items.Count; i++)
-                        if (Convert.ToString(targetCb.Items[i]) == prefer) { targetCb.SelectedIndex = i; break; }
+                        if (Convert.ToString(targetCb.Items[i]) == PrinterDisplayName(prefer)) { targetCb.SelectedIndex = i; break; }
                 }
                 else if (targetCb.Items.Count > 0) targetCb.SelectedIndex = 0;
                 return;
