@@ -76,6 +76,7 @@ namespace BtPrintDemo
                 Size = new Size(S(644), S(150)), Location = new Point(S(28), y + S(210)),
             };
             card.Controls.Add(explain);
+            card.Height = Math.Max(card.Height, explain.Bottom + S(22));
 
             // This runs after all the text boxes exist. LoadShopIntoUi returns early if they were
             // not built yet.
