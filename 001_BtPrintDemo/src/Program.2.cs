@@ -111,7 +111,7 @@ namespace BtPrintDemo
             // ItemCheck fires before the item's state changes. The sync is posted with BeginInvoke
             // so it runs after the list has applied the new state. Setting the detail checkbox
             // raises its CheckedChanged, which keeps the summary in step.
-            _providerList.ItemCheck += (sender,e)=>{ var row=_providerList.Items[e.Index] as ProviderRow; if(row==null)return; bool enabled = e.NewValue==CheckState.Checked; BeginInvoke(new Action(()=>{ CheckBox cb; if(_enabled.TryGetValue(row.Id,out cb)) cb.Checked=enabled; row.Enabled=enabled; _providerList.Refresh(); UpdateSummary(); })); };
+            _providerList.ItemCheck += (sender,e)=>{ var row=_providerList.Items[e.Index] as ProviderRow; bool enabled = e.NewValue==CheckState.Checked; if(row==null||row.Enabled==enabled)return; BeginInvoke(new Action(()=>{ CheckBox cb; if(_enabled.TryGetValue(row.Id,out cb)) cb.Checked=enabled; row.Enabled=enabled; _providerList.Refresh(); UpdateSummary(); })); };
             _providerList.SelectedIndexChanged += delegate { var row=_providerList.SelectedItem as ProviderRow; if(row!=null)ShowDetail(row.Id); };
             left.Controls.Add(_providerList, 0, 2);
             var actions = new FlowLayoutPanel { Dock=DockStyle.Bottom, FlowDirection=FlowDirection.RightToLeft, AutoSize=true, Margin=new Padding(0,10,0,0) };
@@ -147,7 +147,7 @@ namespace BtPrintDemo
                 Dictionary<string, object> cfg=new Dictionary<string, object>(); object cv; if(config.TryGetValue(id,out cv)) cfg=cv as Dictionary<string, object> ?? new Dictionary<string, object>();
                 var page=BuildProvider(id,name,region,p,cfg,webhook); page.Visible=false; _detailPanels[id]=page; _detailHost.Controls.Add(page);
                 // Only the exact string "1" counts as enabled.
-                var row=new ProviderRow{ Id=id, Name=name, Region=region, Enabled=GetStr(cfg,"enabled","0")=="1" }; _rows[id]=row; _providerList.Items.Add(row); if(first==null)first=row;
+                var row=new ProviderRow{ Id=id, Name=name, Region=region, Enabled=GetStr(cfg,"enabled","0")=="1" }; _rows[id]=row; _providerList.Items.Add(row, row.Enabled); if(first==null)first=row;
             }
             UpdateSummary();
             // Opens the first provider when there is one, otherwise the global page.
@@ -177,6 +177,7 @@ namespace BtPrintDemo
         private void ProviderEnabledChanged(string id, bool enabled)
         {
             ProviderRow row; if(_rows.TryGetValue(id,out row)) row.Enabled=enabled; if(_providerList!=null)_providerList.Refresh(); UpdateSummary();
+            if(row!=null && _providerList!=null){ int idx=_providerList.Items.IndexOf(row); if(idx>=0 && _providerList.GetItemChecked(idx)!=enabled) _providerList.SetItemChecked(idx,enabled); }
         }
         private void ShowDetail(string key)
         {
