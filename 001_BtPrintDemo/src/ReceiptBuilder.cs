@@ -230,8 +230,8 @@ namespace BtPrintDemo
         {
             // Every size of 2 or more maps to the same byte, so size 3 prints like size 2.
             if (size <= 0) return 0x00;      // 普通
-            if (size == 1) return 0x20;      // 仅加宽 (0010 0000)
-            return 0x30;                     // 加宽 + 加高 (0011 0000)
+            if (size == 1) return 0x10;      // 仅加宽 (0001 0000)
+            return 0x11;                     // 加宽 + 加高 (0001 0001)
         }
 
         /// <summary>
