@@ -51,7 +51,11 @@ namespace BtPrintDemo
 
             // 第三轮：被裁剪的控件（文字比框高，看不全）
             List<string> clipped = new List<string>();
+            Lang.SetInMemory("en");
+            f.ApplyLanguage();
             CollectClipped(f, "Form", clipped);
+            Lang.SetInMemory(orig);
+            f.ApplyLanguage();
             sb.AppendLine();
             sb.AppendLine("英文下被裁剪（文字比框高）的控件 " + clipped.Count + " 个：");
             for (int i = 0; i < clipped.Count; i++) sb.AppendLine("  " + (i + 1).ToString("000") + "  " + clipped[i]);
