@@ -26,6 +26,7 @@ namespace CashierTerminal {
         private readonly Timer _restartDelay = new Timer();
         private bool _restartScheduled;
         private int _menuRefreshTick;
+        private string _pendingRequestId;
         private string _category = "";
         private readonly RoundedButton _allDishesButton = new RoundedButton();
         private readonly bool _compact1366;
@@ -489,10 +490,12 @@ namespace CashierTerminal {
             // Row index equals _cart index, because RefreshCart rebuilds the rows in cart order. A
             // delta of 0 deletes the line. A quantity that falls to 0 or below also removes it.
             if (_cartList.CurrentRow == null) return; int i = _cartList.CurrentRow.Index; if (i < 0 || i >= _cart.Count) return;
+            if (delta > 0 && _cart[i].Dish.Stock >= 0 && _cart[i].Qty + delta > _cart[i].Dish.Stock) { MessageBox.Show(this, "库存不足：" + _cart[i].Dish.Name + " 仅剩 " + _cart[i].Dish.Stock + " 份", "库存提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             if (delta == 0) _cart.RemoveAt(i); else { _cart[i].Qty += delta; if (_cart[i].Qty <= 0) _cart.RemoveAt(i); }
             RefreshCart();
         }
         private void RefreshCart() {
+            _pendingRequestId = null;
             _cartList.Rows.Clear(); decimal total = 0; int qty = 0;
             foreach (var c in _cart) { _cartList.Rows.Add(c.Dish.Name, c.Dish.Price.ToString("0.00"), c.Qty.ToString(), c.Amount.ToString("0.00")); total += c.Amount; qty += c.Qty; }
             _total.Text = "¥" + total.ToString("0.00");
@@ -518,10 +521,11 @@ namespace CashierTerminal {
                 bool localKitchenPrint = LocalPrinter.IsConfigured(printerCfg.Kitchen);
                 // The server is asked to print only the tickets whose printer is not configured on
                 // this machine. Those that are configured locally are printed by PairPrintResult.
-                // A new GUID is made on every attempt, so a retry after an exception sends a
-                // different one.
-                var r = _api.CreateOrder(table, type, address, _note.Text.Trim(), pay, lines, Guid.NewGuid().ToString("N"), !localCustomerPrint, !localKitchenPrint, unpaid);
-                if (!CashierApi.Bool(r, "ok")) { MessageBox.Show(this, CashierApi.Str(r, "msg"), unpaid ? "下单失败" : "收款失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); _status.Text = CashierApi.Str(r, "msg"); return; }
+                // The same request key is kept for the current cart, so a retry after an
+                // exception sends the same one. It is renewed when the cart changes.
+                if (_pendingRequestId == null) _pendingRequestId = Guid.NewGuid().ToString("N");
+                var r = _api.CreateOrder(table, type, address, _note.Text.Trim(), pay, lines, _pendingRequestId, !localCustomerPrint, !localKitchenPrint, unpaid);
+                if (!CashierApi.Bool(r, "ok")) { _pendingRequestId = null; MessageBox.Show(this, CashierApi.Str(r, "msg"), unpaid ? "下单失败" : "收款失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); _status.Text = CashierApi.Str(r, "msg"); return; }
                 string msg = (unpaid ? "下单成功（未收款 / 未结账）" : "收款成功") + "\r\n取餐号：" + CashierApi.Str(r, "pickupNo") + "\r\n订单号：" + CashierApi.Str(r, "orderNo") + "\r\n金额：¥" + CashierApi.Str(r, "total");
                 string printErrors = CashierApi.Str(r, "printErrors");
                 // Must run before the cart and note are cleared below, because local tickets are
