@@ -164,13 +164,21 @@ namespace Tests
                 Assert.Contains("请输入外卖地址", Client.Answering(f, () => Client.Click(f, "现金收款")).Single());
                 Client.Field<ComboBox>(f, "_orderType").SelectedIndex = 0;
                 Client.Field<TextBox>(f, "_table").Text = "B7";
+                var continueShown = new List<bool>();
                 foreach (var button in new[] { "现金收款", "微信收款", "支付宝收款", "银行卡收款" })
                 {
                     if (Client.Field<List<CartLine>>(f, "_cart").Count == 0) Client.Call(f, "AddDish", dish);
-                    var shown = Client.Answering(f, () => Client.Click(f, button));
+                    var shown = Client.Answering(f, () => Client.Click(f, button), handle: d =>
+                    {
+                        var go = Client.Controls(d).OfType<ButtonBase>().FirstOrDefault(x => x.Text == "继续收银");
+                        if (go != null) continueShown.Add(go.Bottom <= go.Parent.ClientSize.Height);
+                        return false;
+                    });
                     Assert.StartsWith("收款成功|", shown.Single());
                     Assert.Contains("¥" + dish.Price.ToString("0.00"), shown.Single());
                 }
+                // The success dialog's 继续收银 button lies inside its body.
+                Assert.Equal(new[] { true, true, true, true }, continueShown);
                 Client.Call(f, "AddDish", dish);
                 var unpaid = Client.Answering(f, () => Client.Click(f, "下单（暂不收款）"));
                 // The message box, then the order list opened for settling.

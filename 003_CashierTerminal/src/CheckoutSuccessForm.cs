@@ -16,7 +16,7 @@ internal sealed class CheckoutSuccessForm : Form {
     private CheckoutSuccessForm(string orderNo, string pickupNo, string total, string pay, string printError) {
         Text = "收款成功";
         StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(760, 560);
+        ClientSize = new Size(760, 692);
         FormBorderStyle = FormBorderStyle.None;
         BackColor = Color.FromArgb(244, 246, 250);
         Font = CashierTheme.Font(14);
