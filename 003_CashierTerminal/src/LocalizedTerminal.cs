@@ -50,6 +50,7 @@ namespace CashierTerminal
         private static readonly System.Collections.Generic.Dictionary<Control, string> Originals = new System.Collections.Generic.Dictionary<Control, string>();
         private static readonly System.Collections.Generic.Dictionary<Control, string> Applied = new System.Collections.Generic.Dictionary<Control, string>();
         private static readonly System.Collections.Generic.Dictionary<DataGridViewColumn, string> ColumnOriginals = new System.Collections.Generic.Dictionary<DataGridViewColumn, string>();
+        private static readonly System.Collections.Generic.Dictionary<string, string> ItemOriginals = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
         public static string Translate(string value)
         {
             // Null and empty pass through unchanged.
@@ -129,10 +130,10 @@ namespace CashierTerminal
                 if (combo != null && combo.Items.Count > 0)
                 {
                     var oldIndex = combo.SelectedIndex;
-                    // Combo items are not cached, so each call translates the current text.
-                    // Chinese relies on the reverse lookup to get back. Non-string items are left
+                    // Combo item texts are mapped back to the text they were translated from, so
+                    // each call translates from that source. Non-string items are left
                     // untouched.
-                    for (var i = 0; i < combo.Items.Count; i++) { var s = combo.Items[i] as string; if (s != null) combo.Items[i] = Translate(s); }
+                    for (var i = 0; i < combo.Items.Count; i++) { var s = combo.Items[i] as string; if (s != null) { string src; if (!ItemOriginals.TryGetValue(s, out src)) src = s; var tr = Translate(src); ItemOriginals[tr] = src; combo.Items[i] = tr; } }
                     // Replacing items can move the selection, so the old index, including -1, is
                     // put back.
                     combo.SelectedIndex = oldIndex;
