@@ -100,6 +100,7 @@ namespace Tests
             {
                 Client.Call(f, "ScanServer");
                 Assert.Equal(Url, Client.Field<TextBox>(f, "_server").Text);
+                Client.Field<TextBox>(f, "_user").Text = "admin";
                 Client.Field<TextBox>(f, "_password").Text = "wrong1";
                 Client.Call(f, "DoLogin");
                 Assert.Equal("账号或密码错误", Client.Field<Label>(f, "_error").Text);

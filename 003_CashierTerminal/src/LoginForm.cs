@@ -37,8 +37,8 @@ internal sealed class LoginForm : Form {
         var scan = new Button { Text = "扫描", Left = 455, Top = 48, Width = 50, Height = 36, Font = new Font("Microsoft YaHei UI", 14, FontStyle.Regular, GraphicsUnit.Pixel) };
         scan.Click += delegate { ScanServer(); };
         card.Controls.Add(scan);
-        AddLabel(card, "收银员账号", 28, 105); _user = AddText(card, 28, 131, 100 + 377, "admin");
-        AddLabel(card, "密码", 28, 188); _password = AddText(card, 28, 214, 100 + 377, "123456"); _password.UseSystemPasswordChar = true;
+        AddLabel(card, "收银员账号", 28, 105); _user = AddText(card, 28, 131, 100 + 377, "");
+        AddLabel(card, "密码", 28, 188); _password = AddText(card, 28, 214, 100 + 377, ""); _password.UseSystemPasswordChar = true;
         _error = new Label { Left = 30, Top = 260, Width = 470, Height = 25, ForeColor = Color.FromArgb(198, 40, 40), Font = new Font("Microsoft YaHei UI", 13, FontStyle.Regular, GraphicsUnit.Pixel) };
         card.Controls.Add(_error);
         _login = new Button { Text = "登录收银端", Left = 28, Top = 285, Width = 477, Height = 44, BackColor = Color.FromArgb(226, 1, 3), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Microsoft YaHei UI", 16, FontStyle.Bold, GraphicsUnit.Pixel) };
