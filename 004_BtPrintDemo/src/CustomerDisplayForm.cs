@@ -247,7 +247,7 @@ namespace BtPrintDemo
                 // The status is shown as online before any poll has succeeded. The PollQueue call
                 // below corrects it if the server is unreachable.
                 SetStatus(L("正在连接 ", "Connecting to ") + _server, true);
-                PollQueue();
+                BeginInvoke(new Action(PollQueue));
                 SendHeartbeat();
             });
         }
