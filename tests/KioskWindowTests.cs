@@ -44,7 +44,7 @@ namespace Tests
                     Assert.Contains("\"type\":\"order-kiosk-server\"", reply);
                     Assert.Contains("\"port\":8080", reply);
                 }
-                string state = Http("GET", "/api/state", null, Login());
+                string state = Http("GET", "/api/state", null, AdminToken());
                 Assert.Contains("\"blocked\":false", state);
                 Assert.Contains("\"trial\":true", state);
                 Assert.Empty(Find("⚠ 授权文件缺失或异常 · 当前禁止下单"));
@@ -57,7 +57,7 @@ namespace Tests
         {
             using (var k = new Kiosk(""))
             {
-                string t = Login();
+                string t = AdminToken();
                 Assert.Contains("\"ok\":true", Http("POST", "/api/inventory/save",
                     "{\"dishes\":[{\"name\":\"宫保鸡丁\",\"stock\":1},{\"name\":\"鱼香肉丝\",\"stock\":0,\"showWhenSoldOut\":true}]}", t));
                 ClickIn(k.Form, Card1X, CardY);
@@ -102,7 +102,7 @@ namespace Tests
                     WaitUntil(() => File.Exists(Path.Combine(k.Dir, "out", "customer.bin")) && Orders(k).Count == 1);
                     Assert.Equal("A001|扫码支付（模拟）|38.00", Orders(k)[0]);
 
-                    string t = Login();
+                    string t = AdminToken();
                     string cashier = Regex.Match(Http("POST", "/api/cashier/login", "{\"username\":\"admin\",\"password\":\"123456\"}"), "\"token\":\"([^\"]+)\"").Groups[1].Value;
                     Assert.Contains("\"ok\":true", Http("POST", "/api/cashier/printer/save", "{\"dev\":{\"kMode\":0,\"cMode\":3,\"cTarget\":\"127.0.0.1:" + port + "\"}}", cashier));
                     Assert.Contains("\"ok\":true", Http("POST", "/api/pay/save", "{\"providers\":{\"demo\":{\"enabled\":\"1\"}}}", t));
@@ -132,7 +132,7 @@ namespace Tests
         {
             using (var k = new Kiosk(""))
             {
-                string t = Login();
+                string t = AdminToken();
                 var imgs = new List<object>();
                 foreach (var color in new[] { System.Drawing.Color.Orange, System.Drawing.Color.Green })
                     using (var bmp = new System.Drawing.Bitmap(60, 80))
@@ -179,14 +179,14 @@ namespace Tests
                     Click("关闭");
                     k.WaitWeb();
                     WaitFor("⚠ 授权文件缺失或异常 · 当前禁止下单");
-                    Assert.Contains("\"blocked\":true", Http("GET", "/api/state", null, Login()));
+                    Assert.Contains("\"blocked\":true", Http("GET", "/api/state", null, AdminToken()));
                     ClickIn(k.Form, Card1X, CardY);                       // a dish goes in, checkout stays shut
                     Click("微辣");
                     WaitFor("已选 1 件");
                     Click("去结算");
                     Thread.Sleep(1000);
                     Assert.Empty(Find("提交订单"));
-                    LogIn();
+                    LogInOnScreen();
                     Click("稍后");
                     Click("网络后台");
                     Click("填写授权申请");
@@ -284,7 +284,7 @@ namespace Tests
                     Click("Update Terminal Language");
                     WaitUntil(() => k.RestartedPid() > 0, 30000);
                     WaitFor("Checkout", 30000);
-                    string state = Http("GET", "/api/state", null, Login());
+                    string state = Http("GET", "/api/state", null, AdminToken());
                     Assert.Contains("\"cTarget\":\"127.0.0.1:" + port + "\"", state);
                     Assert.Contains("\"cMode\":3", state);
                 }
@@ -397,13 +397,13 @@ namespace Tests
             }
         }
 
-        static string Login()
+        static string AdminToken()
         {
             return Regex.Match(Http("POST", "/api/login", "{\"password\":\"123456\"}"), "\"token\":\"([^\"]+)\"").Groups[1].Value;
         }
 
         /// <summary>Admin login in the window: three taps on the clock, 123456.</summary>
-        static void LogIn()
+        static void LogInOnScreen()
         {
             Click(DateTime.Now.ToString("yyyy-MM-dd"), 3, true);
             WaitFor("后台登录");

@@ -112,8 +112,8 @@ namespace BtPrintDemo
             if (string.IsNullOrEmpty(target)) throw new Exception("备份文件名不能为空");
             lock (Gate)
             {
-                string tmp = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(target));
-                if (!string.IsNullOrEmpty(tmp)) Directory.CreateDirectory(tmp);
+                string targetDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(target));
+                if (!string.IsNullOrEmpty(targetDir)) Directory.CreateDirectory(targetDir);
                 // FileMode.Create truncates an existing file with the same name.
                 using (var fs = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None))
                 using (var za = new ZipArchive(fs, ZipArchiveMode.Create, true))
@@ -228,8 +228,8 @@ namespace BtPrintDemo
                             // data/../../x, aborts the whole restore before live folders are
                             // touched.
                             string dest = Path.GetFullPath(Path.Combine(temp, fullName.Replace('/', Path.DirectorySeparatorChar)));
-                            string rootWithSep = Path.GetFullPath(temp) + Path.DirectorySeparatorChar;
-                            if (!dest.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase))
+                            string tempWithSep = Path.GetFullPath(temp) + Path.DirectorySeparatorChar;
+                            if (!dest.StartsWith(tempWithSep, StringComparison.OrdinalIgnoreCase))
                                 throw new Exception("备份文件路径不安全");
                             if (fullName.StartsWith("data/", StringComparison.OrdinalIgnoreCase)) dataEntry = true;
                             // An entry with an empty Name is a directory entry.

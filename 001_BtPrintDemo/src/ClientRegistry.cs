@@ -6,7 +6,7 @@ namespace BtPrintDemo
     internal static class ClientRegistry
     {
         private static readonly object Lock = new object();
-        private static readonly Dictionary<string, Dictionary<string, object>> List = new Dictionary<string, Dictionary<string, object>>();
+        private static readonly Dictionary<string, Dictionary<string, object>> Clients = new Dictionary<string, Dictionary<string, object>>();
 
         public static void Heartbeat(string json, string remoteIp)
         {
@@ -19,10 +19,10 @@ namespace BtPrintDemo
             lock (Lock)
             {
                 Dictionary<string, object> info;
-                if (!List.TryGetValue(id, out info))
+                if (!Clients.TryGetValue(id, out info))
                 {
                     info = new Dictionary<string, object>();
-                    List[id] = info;
+                    Clients[id] = info;
                 }
                 info["id"] = id;
                 info["type"] = WebServer.Str(payload, "type").Trim();
@@ -41,7 +41,7 @@ namespace BtPrintDemo
             lock (Lock)
             {
                 // Entries are never removed. Each stays offline until its next heartbeat.
-                foreach (var info in List.Values) info["offlineForced"] = true;
+                foreach (var info in Clients.Values) info["offlineForced"] = true;
             }
         }
 
@@ -55,7 +55,7 @@ namespace BtPrintDemo
             Dictionary<string, object> info;
             lock (Lock)
             {
-                if (!List.TryGetValue(id, out info)) return false;
+                if (!Clients.TryGetValue(id, out info)) return false;
                 if (Convert.ToString(info["type"]) != "kitchen-display") return false;
                 bool forced = false;
                 try { forced = Convert.ToBoolean(info["offlineForced"]); } catch { }
@@ -74,7 +74,7 @@ namespace BtPrintDemo
             var rows = new List<object>();
             lock (Lock)
             {
-                foreach (var info in List.Values)
+                foreach (var info in Clients.Values)
                 {
                     // Rows are copies, so callers never touch live entries.
                     var display = new Dictionary<string, object>(info);

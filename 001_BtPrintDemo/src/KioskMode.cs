@@ -44,7 +44,7 @@ namespace BtPrintDemo
         }
 
         /// <summary>全屏模式：无边框、置顶、覆盖整个屏幕（含任务栏）。</summary>
-        public static void ApplyWindow(Form f)
+        public static void ApplyFullScreen(Form f)
         {
             Remember(f);
             // 先回到 Normal 再无边框最大化，Windows 才会让窗口盖住任务栏

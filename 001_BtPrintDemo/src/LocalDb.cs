@@ -726,9 +726,9 @@ namespace BtPrintDemo
                         o.Total = total;
                         int qty; int.TryParse(Convert.ToString(rd[7]), out qty); o.Qty = qty;
                         o.Status = Convert.ToString(rd[8]);
-                        DateTime ts; DateTime.TryParse(Convert.ToString(rd[9]), out ts); o.ReadyAt = ts;
-                        DateTime ts2; DateTime.TryParse(Convert.ToString(rd[10]), out ts2); o.CalledAt = ts2;
-                        DateTime ts3; DateTime.TryParse(Convert.ToString(rd[11]), out ts3); o.PickedAt = ts3;
+                        DateTime readyAt; DateTime.TryParse(Convert.ToString(rd[9]), out readyAt); o.ReadyAt = readyAt;
+                        DateTime calledAt; DateTime.TryParse(Convert.ToString(rd[10]), out calledAt); o.CalledAt = calledAt;
+                        DateTime pickedAt; DateTime.TryParse(Convert.ToString(rd[11]), out pickedAt); o.PickedAt = pickedAt;
                         o.Source = Convert.ToString(rd[12]);
                         o.CashierId = Convert.ToInt64(rd[13] == DBNull.Value ? 0 : rd[13]);
                         o.ShiftId = Convert.ToInt64(rd[14] == DBNull.Value ? 0 : rd[14]);

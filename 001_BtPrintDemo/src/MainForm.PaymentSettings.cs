@@ -472,25 +472,25 @@ namespace BtPrintDemo
             // milliseconds, 22 characters in all. A query for it is expected to find no such
             // order.
             var outNo = "PAYTEST" + DateTime.Now.ToString("yyMMddHHmmssfff");
-            string raw;
+            string queryError;
             // This string is only shown in the status text and does not choose the call.
             var endpoint = provider == "wx" ? "GET /v3/pay/transactions/out-trade-no/{orderNo}" : "alipay.trade.query";
-            var err = provider == "wx" ? PayApi.WxQuery(c, outNo, out raw) : PayApi.AliQuery(c, outNo, out raw);
-            // raw is normalised to an empty string so the search and the "返回明细" line never see
-            // null.
-            raw = raw ?? "";
+            var tradeState = provider == "wx" ? PayApi.WxQuery(c, outNo, out queryError) : PayApi.AliQuery(c, outNo, out queryError);
+            // queryError is normalised to an empty string so the search and the "返回明细" line
+            // never see null.
+            queryError = queryError ?? "";
 
             // NOT_EXIST 是预期的真实网络返回，说明签名和请求链路已经通过。
-            var expected = PayTestContains(raw, "ORDER_NOT_EXIST", "ORDERNOTEXIST", "NOT_FOUND", "TRADE_NOT_EXIST", "ACQ.TRADE_NOT_EXIST", "交易不存在", "订单不存在");
-            var ok = !string.IsNullOrEmpty(err) || expected;
+            var expected = PayTestContains(queryError, "ORDER_NOT_EXIST", "ORDERNOTEXIST", "NOT_FOUND", "TRADE_NOT_EXIST", "ACQ.TRADE_NOT_EXIST", "交易不存在", "订单不存在");
+            var ok = !string.IsNullOrEmpty(tradeState) || expected;
             _lblPayStatus.ForeColor = ok ? System.Drawing.Color.FromArgb(40, 160, 80) : Palette.Red;
             _lblPayStatus.Text =
                 "测试渠道：" + (provider == "wx" ? "微信支付" : "支付宝") + "\r\n" +
                 "接口：" + endpoint + "\r\n" +
                 "测试单号：" + outNo + "\r\n" +
                 "网络测试：" + (ok ? "成功" : "失败") + "\r\n" +
-                "交易状态：" + (string.IsNullOrEmpty(err) ? (expected ? "TRADE_NOT_EXIST" : "未返回") : err) + "\r\n" +
-                "返回明细：" + (string.IsNullOrEmpty(raw) ? "无错误信息" : raw) + "\r\n" +
+                "交易状态：" + (string.IsNullOrEmpty(tradeState) ? (expected ? "TRADE_NOT_EXIST" : "未返回") : tradeState) + "\r\n" +
+                "返回明细：" + (string.IsNullOrEmpty(queryError) ? "无错误信息" : queryError) + "\r\n" +
                 "测试时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         }
 

@@ -271,8 +271,8 @@ namespace BtPrintDemo {
             Summary weekSum = Stats.Sum(weekList);
             Summary monthSum = Stats.Sum(monthList);
             List<Dish> menu = new List<Dish>();
-            List<string> favorites = new List<string>();
-            LocalDb.LoadMenu(menu, favorites);
+            List<string> categories = new List<string>();
+            LocalDb.LoadMenu(menu, categories);
             List<Stats.DishSaleStat> todayDishes = Stats.ByDish(todayList, menu);
             List<Stats.DishSaleStat> weekDishes = Stats.ByDish(weekList, menu);
             List<Stats.DishSaleStat> monthDishes = Stats.ByDish(monthList, menu);
@@ -519,7 +519,7 @@ namespace BtPrintDemo {
                 card.Controls.Add(barBg);
                 // The bar width is the category's share of the 460-unit track, truncated. For
                 // example, 25% gives 115 unscaled. Zero or negative widths add no bar.
-                int barW = total > 0 ? (int)((decimal)S(460) * d.Amount / total) : 0;
+                int barW = total > 0 ? (int)(S(460) * d.Amount / total) : 0;
                 if (barW > 0) {
                     Panel bar = new Panel();
                     bar.BackColor = Palette.Red;

@@ -32,11 +32,11 @@ namespace BtPrintDemo
             }
             catch
             {
-                var rsa = PemKey.ParsePrivateKey(privateKeyPem);
+                var keyParams = PemKey.ParsePrivateKey(privateKeyPem);
                 var provider = new RSACryptoServiceProvider();
                 try
                 {
-                    provider.ImportParameters(rsa);
+                    provider.ImportParameters(keyParams);
                     var sig = provider.SignData(data, CryptoConfig.MapNameToOID("SHA256"));
                     return Convert.ToBase64String(sig);
                 }

@@ -538,7 +538,7 @@ namespace BtPrintDemo
             string status = Str(data, "payment_status");
             if (status.Length == 0) status = Str(data, "status");
             bool paid = status == "paid" || status == "complete";
-            if (paid) MarkAggregatePaid(order, providerOrderId, status, "stripe-query");
+            if (paid) MarkOrderPaid(order, providerOrderId, status, "stripe-query");
             var result = new Dictionary<string, object>();
             result["ok"] = true;
             result["paid"] = paid;
@@ -563,7 +563,7 @@ namespace BtPrintDemo
             var data = Obj(Obj(resp, "data"), "data");
             string status = Str(data, "status");
             bool paid = status == "completed" || status == "paid" || status == "billed";
-            if (paid) MarkAggregatePaid(order, providerOrderId, status, "paddle-query");
+            if (paid) MarkOrderPaid(order, providerOrderId, status, "paddle-query");
             var result = new Dictionary<string, object>();
             result["ok"] = true;
             result["paid"] = paid;
@@ -612,7 +612,7 @@ namespace BtPrintDemo
             out1["raw"] = resp;
             if (paid && order != null)
             {
-                MarkAggregatePaid(order, providerOrderId, status, providerId + "-query");
+                MarkOrderPaid(order, providerOrderId, status, providerId + "-query");
             }
             return out1;
         }
@@ -639,7 +639,7 @@ namespace BtPrintDemo
             bool paid = AggregateIsPaid(cfg, status);
             if (paid && order != null)
             {
-                MarkAggregatePaid(order, FirstString(payload, "data.order_id", "data.trade_no", "trade_no", "order_id"), status, "scan");
+                MarkOrderPaid(order, FirstString(payload, "data.order_id", "data.trade_no", "trade_no", "order_id"), status, "scan");
             }
             var result = new Dictionary<string, object>();
             result["ok"] = true;
@@ -813,7 +813,7 @@ namespace BtPrintDemo
             return false;
         }
 
-        private static void MarkAggregatePaid(Dictionary<string, object> order, string providerOrderId, string status, string source)
+        private static void MarkOrderPaid(Dictionary<string, object> order, string providerOrderId, string status, string source)
         {
             order["status"] = "已支付";
             order["paidAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");

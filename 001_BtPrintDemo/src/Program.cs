@@ -179,7 +179,7 @@ namespace BtPrintDemo
                 // a 60-day grace period, and no LIC_MODE or MACHINE_CODE entry. The exit code is 1
                 // if saving fails.
                 var cfg = Store.LoadConfig();
-                cfg["PASSWORD"] = "123456";
+                cfg["PASSWORD"] = Store.DefaultPassword;
                 cfg["PASSWORD_PROMPTED"] = "0";
                 cfg["FIRST_RUN"] = "";
                 cfg["LIC_GRACE_DAYS"] = "60";
@@ -349,7 +349,7 @@ namespace BtPrintDemo
             }
             else if (args.Length > 0 && args[0] == "--resetpw")
             {
-                Store.SavePassword("123456");
+                Store.SavePassword(Store.DefaultPassword);
                 MessageBox.Show("后台密码已重置为：123456\r\n\r\n" + Path.Combine(Store.DataDir, "config.txt"), "重置完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else if (args.Length > 0 && args[0] == "--imgtest")
@@ -460,7 +460,7 @@ namespace BtPrintDemo
                 if (fullscreen)
                 {
                     // 全屏模式：显示后应用 KioskMode，关闭时释放。
-                    formRef.Shown += delegate { KioskMode.ApplyWindow(formRef); };
+                    formRef.Shown += delegate { KioskMode.ApplyFullScreen(formRef); };
                     formRef.FormClosed += delegate { KioskMode.ReleaseWindow(formRef); };
                 }
                 // --checkout takes precedence over --demo. --page applies independently and can be

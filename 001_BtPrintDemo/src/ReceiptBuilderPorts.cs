@@ -189,7 +189,7 @@ namespace BtPrintDemo
             // 合计放大加粗
             doc.AddText(Lang.T("rTotal") + ": " + Money(total), Align.Right, true, 1);
             if (c.CustShowPay) doc.AddText(Lang.T("rPayMethod") + ": " + o.PayMethod);
-            if (c.CustShowQty) doc.AddText(Lang.T("rItems") + ": " + Count(items).ToString());
+            if (c.CustShowQty) doc.AddText(Lang.T("rItems") + ": " + TotalQty(items).ToString());
 
             // 二维码：先一行文字说明，再印码
             if (c.CustShowQr && o.PrintQr && !string.IsNullOrEmpty(o.QrData))
@@ -267,7 +267,7 @@ namespace BtPrintDemo
         /// <summary>金额格式固定保留两位小数；用不变文化格式，避免个别系统把小数点写成逗号。</summary>
         public static string Money(decimal d) { return d.ToString("0.00", CultureInfo.InvariantCulture); }
 
-        private static int Count(IList<ReceiptItem> items)
+        private static int TotalQty(IList<ReceiptItem> items)
         {
             int n = 0;
             foreach (ReceiptItem it in items) n += it.Qty;

@@ -179,10 +179,10 @@ namespace BtPrintDemo
         {
             // Menu names are trimmed and compared without case, and a later duplicate overrides an
             // earlier one.
-            var cost = new Dictionary<string, Dish>(StringComparer.OrdinalIgnoreCase);
+            var menuByName = new Dictionary<string, Dish>(StringComparer.OrdinalIgnoreCase);
             if (menu != null)
                 foreach (var d in menu)
-                    if (d != null && !string.IsNullOrEmpty(d.Name)) cost[d.Name.Trim()] = d;
+                    if (d != null && !string.IsNullOrEmpty(d.Name)) menuByName[d.Name.Trim()] = d;
 
             var d2 = new Dictionary<string, DishSaleStat>(StringComparer.OrdinalIgnoreCase);
             decimal totalAmount = 0m;
@@ -207,11 +207,11 @@ namespace BtPrintDemo
                         s = new DishSaleStat();
                         s.Name = key;
                         d2[key] = s;
-                        Dish mine;
-                        if (cost.TryGetValue(key, out mine))
+                        Dish menuDish;
+                        if (menuByName.TryGetValue(key, out menuDish))
                         {
-                            s.Category = string.IsNullOrEmpty(mine.Category) ? "未分类" : mine.Category;
-                            s.CostConfigured = mine.Cost > 0;
+                            s.Category = string.IsNullOrEmpty(menuDish.Category) ? "未分类" : menuDish.Category;
+                            s.CostConfigured = menuDish.Cost > 0;
                         }
                         else s.Category = "未分类";
                     }
@@ -219,7 +219,7 @@ namespace BtPrintDemo
                     // menu cost.
                     decimal amt = it.Price * it.Qty * refundRatio;
                     Dish live;
-                    if (cost.TryGetValue(key, out live) && live.Cost > 0)
+                    if (menuByName.TryGetValue(key, out live) && live.Cost > 0)
                     {
                         s.CostConfigured = true;
                         s.Cost += live.Cost * it.Qty * refundRatio;

@@ -135,7 +135,7 @@ namespace CashierTerminal {
             // The dish panel is not docked and does not autoscroll. Scrolling works by moving the
             // panel inside _dishViewport with the custom scroll bars (see the ValueChanged
             // handlers). In compact mode it is a single unwrapped row.
-            _dishPanel.Dock = DockStyle.None; _dishPanel.AutoScroll = false; _dishPanel.WrapContents = !_compact1366; _dishPanel.FlowDirection = _compact1366 ? FlowDirection.LeftToRight : FlowDirection.LeftToRight; _dishPanel.BackColor = CashierTheme.Page; _dishPanel.Padding = new Padding(4, 2, 4, 8); _dishPanel.Location = new Point(0, 0);
+            _dishPanel.Dock = DockStyle.None; _dishPanel.AutoScroll = false; _dishPanel.WrapContents = !_compact1366; _dishPanel.FlowDirection = FlowDirection.LeftToRight; _dishPanel.BackColor = CashierTheme.Page; _dishPanel.Padding = new Padding(4, 2, 4, 8); _dishPanel.Location = new Point(0, 0);
             _dishScrollBar.Dock = DockStyle.Right; _dishScrollBar.Width = 30; _dishScrollBar.Visible = false; _dishScrollBar.TabStop = false; _dishScrollBar.AccessibleName = "菜品滚动条";
             _dishHScrollBar.Dock = DockStyle.Bottom; _dishHScrollBar.Height = 22; _dishHScrollBar.Visible = false; _dishHScrollBar.TabStop = false; _dishHScrollBar.AccessibleName = "菜品横向滚动条";
             _dishViewport.Controls.Add(_dishPanel);
@@ -520,7 +520,7 @@ namespace CashierTerminal {
                 bool localCustomerPrint = LocalPrinter.IsConfigured(printerCfg.Customer);
                 bool localKitchenPrint = LocalPrinter.IsConfigured(printerCfg.Kitchen);
                 // The server is asked to print only the tickets whose printer is not configured on
-                // this machine. Those that are configured locally are printed by PairPrintResult.
+                // this machine. Those that are configured locally are printed by PrintLocalTickets.
                 // The same request key is kept for the current cart, so a retry after an
                 // exception sends the same one. It is renewed when the cart changes.
                 if (_pendingRequestId == null) _pendingRequestId = Guid.NewGuid().ToString("N");
@@ -530,7 +530,7 @@ namespace CashierTerminal {
                 string printErrors = CashierApi.Str(r, "printErrors");
                 // Must run before the cart and note are cleared below, because local tickets are
                 // built from _cart and _note.
-                PairPrintResult(localKitchenPrint, localCustomerPrint, printerCfg, r, table, pay, ref printErrors);
+                PrintLocalTickets(localKitchenPrint, localCustomerPrint, printerCfg, r, table, pay, ref printErrors);
                 if (!string.IsNullOrEmpty(printErrors)) msg += "\r\n\r\n注意：小票打印失败\r\n" + printErrors;
                 if (unpaid) MessageBox.Show(this, msg + (printErrors.Length > 0 ? "\r\n\r\n打印提示：" + printErrors : ""), "下单成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else CheckoutSuccessForm.ShowResult(this, CashierApi.Str(r, "orderNo"), CashierApi.Str(r, "pickupNo"), CashierApi.Str(r, "total"), pay, printErrors);
@@ -545,7 +545,7 @@ namespace CashierTerminal {
 
         // Prints on this machine for each printer configured locally; the server was told to skip those jobs.
         // A failure on one ticket is added to the print errors and does not stop the other.
-        private void PairPrintResult(bool localKitchenPrint, bool localCustomerPrint, CashierPrinterSettings printerCfg, Dictionary<string, object> r, string table, string pay, ref string printErrors) {
+        private void PrintLocalTickets(bool localKitchenPrint, bool localCustomerPrint, CashierPrinterSettings printerCfg, Dictionary<string, object> r, string table, string pay, ref string printErrors) {
             var items = new List<PrinterItem>();
             foreach (var c in _cart) items.Add(new PrinterItem { Name = c.Dish.Name, Price = c.Dish.Price, Qty = c.Qty, Taste = c.Taste });
             if (localKitchenPrint) {

@@ -126,7 +126,7 @@ namespace BtPrintDemo
         /// Only the five known status texts have English forms. Any other value is shown as
         /// received.
         /// </summary>
-        private string LocalStatus(string value)
+        private string LocalizeStatus(string value)
         {
             string en = value;
             if (value == "制作中") en = "Preparing";
@@ -680,7 +680,7 @@ namespace BtPrintDemo
                     g.DrawString(itemsText, f, b, new PointF(card.Left + 210, card.Top + 18));
                 using (Font f = new Font("Microsoft YaHei UI", 13, FontStyle.Regular))
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(150, 165, 185)))
-                    g.DrawString(L("桌号 ", "Table ") + (o.Table == "" ? "-" : o.Table) + " · " + LocalStatus(o.Status), f, b, new PointF(card.Left + 210, card.Top + 62));
+                    g.DrawString(L("桌号 ", "Table ") + (o.Table == "" ? "-" : o.Table) + " · " + LocalizeStatus(o.Status), f, b, new PointF(card.Left + 210, card.Top + 62));
                 y += h + gap;
             }
         }
