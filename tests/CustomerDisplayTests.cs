@@ -9,7 +9,7 @@ namespace Tests
     {
         /// <summary>
         /// D2: with nothing listening, the display keeps running through several 2-second polls
-        /// (the first one used to die loading WPF's MediaPlayer). Its offline status shows only on
+        /// (the first one loads the MediaPlayer stand-in). Its offline status shows only on
         /// screen, so running on is what is checked.
         /// </summary>
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Runs a program's build output from a temporary copy, as BUILD.md asks.</summary>
+    /// <summary>Runs a program's build output from a temporary copy, never the output itself.</summary>
     internal static class TestUtil
     {
         public static string Root

@@ -85,7 +85,7 @@ namespace BtPrintDemo
             root.Controls.Add(header, 0, 0);
             var title = new Label { Text = "左侧勾选可同时启用多个渠道；右侧只显示当前渠道的完整配置，点击其他渠道即可切换。", ForeColor = Color.FromArgb(110,116,126), AutoSize = true, Location = new Point(18, 11) };
             header.Controls.Add(title);
-            _summary = new Label { Dock = DockStyle.Right, Width = 230, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 20, 0), Font = new Font(Font.FontFamily, 6.6F, FontStyle.Bold), ForeColor = Color.FromArgb(226,1,3) };
+            _summary = new Label { Dock = DockStyle.Right, Width = 230, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 20, 0), Font = new Font(Font.FontFamily, 6.6F, FontStyle.Bold), ForeColor = Palette.Red };
             header.Controls.Add(_summary);
 
             var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, IsSplitterFixed = false, SplitterWidth = 6 };
@@ -104,7 +104,7 @@ namespace BtPrintDemo
             var leftTitle = new Label { Text="国际支付渠道", Font=new Font(Font.FontFamily,8.8F,FontStyle.Bold), AutoSize=true, Margin=new Padding(0,0,0,8) };
             left.Controls.Add(leftTitle, 0, 0);
             var globalButton = new Button { Text="全局设置", Dock=DockStyle.Fill, Height=38, MinimumSize=new Size(0,38), Margin=new Padding(0,0,0,7), Padding=new Padding(4,2,4,2), Font=new Font(Font.FontFamily,8F,FontStyle.Bold), TextAlign=ContentAlignment.MiddleCenter, AutoEllipsis=false, UseCompatibleTextRendering=true, BackColor=Color.FromArgb(248,249,251), FlatStyle=FlatStyle.Flat };
-            globalButton.FlatAppearance.BorderColor=Color.FromArgb(224,227,232);
+            globalButton.FlatAppearance.BorderColor=Palette.Line;
             globalButton.Click += delegate { ShowDetail("__global"); };
             left.Controls.Add(globalButton, 0, 1);
             _providerList = new CheckedListBox { Dock=DockStyle.Fill, CheckOnClick=true, IntegralHeight=false, BorderStyle=BorderStyle.FixedSingle, Font=new Font("Microsoft YaHei UI",6.6F), HorizontalScrollbar=true };
@@ -116,7 +116,7 @@ namespace BtPrintDemo
             left.Controls.Add(_providerList, 0, 2);
             var actions = new FlowLayoutPanel { Dock=DockStyle.Bottom, FlowDirection=FlowDirection.RightToLeft, AutoSize=true, Margin=new Padding(0,10,0,0) };
             left.Controls.Add(actions, 0, 3);
-            _save = new Button { Text="保存全部", Width=120, Height=34, BackColor=Color.FromArgb(226,1,3), ForeColor=Color.White, FlatStyle=FlatStyle.Flat };
+            _save = new Button { Text="保存全部", Width=120, Height=34, BackColor=Palette.Red, ForeColor=Color.White, FlatStyle=FlatStyle.Flat };
             _save.FlatAppearance.BorderSize=0;
             _save.Click += delegate { SaveAll(); };
             actions.Controls.Add(_save);
@@ -217,7 +217,7 @@ namespace BtPrintDemo
                 // Empty saved values count as missing and fall back to the field's default.
                 var label=GetStr(field,"label",key); var type=GetStr(field,"type","text"); var value=GetStr(cfg,key,WebServer.Str(field,"default"));
                 var cell=new Panel{Width=310,Height=72,Margin=new Padding(4,5,10,10)};
-                var lab=new Label{Text=Loc.Disp(label),AutoSize=false,Width=300,Height=26,Font=new Font(Font.FontFamily,6.1F,FontStyle.Regular),TextAlign=ContentAlignment.MiddleLeft,ForeColor=Color.FromArgb(90,96,106)};
+                var lab=new Label{Text=Loc.Disp(label),AutoSize=false,Width=300,Height=26,Font=new Font(Font.FontFamily,6.1F,FontStyle.Regular),TextAlign=ContentAlignment.MiddleLeft,ForeColor=Palette.TextSub};
                 cell.Controls.Add(lab);
                 Control ctl;
                 if(type=="select"){
@@ -235,7 +235,7 @@ namespace BtPrintDemo
                 var hook=new Label{Name="webhook_"+id,Text=Lang.Tr("Webhook 地址：","Webhook URL: ")+webhook,AutoSize=false,Width=630,Height=48,Font=new Font(Font.FontFamily,6.2F,FontStyle.Regular),ForeColor=Color.FromArgb(100,106,116),Margin=new Padding(4,8,4,8)}; panel.Controls.Add(hook);
             }
             var actions=new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.LeftToRight,Margin=new Padding(4,8,4,8)}; panel.Controls.Add(actions);
-            var test=NewButton("测试连接"); var pay=NewButton("测试支付 / 二维码"); pay.BackColor=Color.FromArgb(226,1,3);pay.ForeColor=Color.White;pay.FlatStyle=FlatStyle.Flat;pay.FlatAppearance.BorderSize=0;
+            var test=NewButton("测试连接"); var pay=NewButton("测试支付 / 二维码"); pay.BackColor=Palette.Red;pay.ForeColor=Color.White;pay.FlatStyle=FlatStyle.Flat;pay.FlatAppearance.BorderSize=0;
             test.Click+=(s,e)=>TestProvider(id); pay.Click+=(s,e)=>TestPayment(id); actions.Controls.Add(test); actions.Controls.Add(pay);
             // The "result_" and "qr_" name prefixes are what FindControl searches for, so renaming
             // them breaks the test output.
@@ -255,7 +255,7 @@ namespace BtPrintDemo
         private TextBox AddText(FlowLayoutPanel panel, string label, string value, bool password)
         {
             var cell=new Panel{Width=640,Height=72,Margin=new Padding(4,5,4,9)};
-            var lab=new Label{Text=label,AutoSize=false,Width=620,Height=26,Font=new Font(Font.FontFamily,6.1F,FontStyle.Regular),TextAlign=ContentAlignment.MiddleLeft,ForeColor=Color.FromArgb(90,96,106)}; cell.Controls.Add(lab);
+            var lab=new Label{Text=label,AutoSize=false,Width=620,Height=26,Font=new Font(Font.FontFamily,6.1F,FontStyle.Regular),TextAlign=ContentAlignment.MiddleLeft,ForeColor=Palette.TextSub}; cell.Controls.Add(lab);
             var box=new TextBox{Text=value??"",Width=620,Location=new Point(0,29),Font=new Font(Font.FontFamily,6.5F,FontStyle.Regular)}; if(password) box.UseSystemPasswordChar=true; cell.Controls.Add(box);
             panel.Controls.Add(cell); return box;
         }

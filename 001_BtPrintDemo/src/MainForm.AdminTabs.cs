@@ -15,7 +15,7 @@ namespace BtPrintDemo {
     void MaybePromptDefaultPassword()
     {
       // 仅当前密码仍是出厂默认 123456、且未被提示过时弹出
-      if (Store.LoadPassword() != "123456") return;
+      if (Store.LoadPassword() != Store.DefaultPassword) return;
       // The flag is written before the dialog opens, so "Later", Esc or closing the window all
       // count as prompted and the dialog is not shown again, even while the password stays 123456.
       if (Store.Get("PASSWORD_PROMPTED", "0") == "1") return;
@@ -86,7 +86,7 @@ namespace BtPrintDemo {
           // The old password can be passed as 123456 because this method returns early unless the
           // stored password is still 123456. The length and character rule for the new password is
           // applied by Store, not here.
-          switch (Store.TrySavePasswordTo("123456", p1)) {
+          switch (Store.TrySavePasswordTo(Store.DefaultPassword, p1)) {
             case Store.PasswordSaveResult.Ok:
               dlg.DialogResult = DialogResult.OK;
               dlg.Close();
@@ -392,7 +392,7 @@ namespace BtPrintDemo {
       if (devices.Count == 0) {
         // SelectionColor applies to the text appended after it, so the color is set before each
         // piece of text.
-        _lblDeviceConn.SelectionColor = Color.FromArgb(226, 1, 3);
+        _lblDeviceConn.SelectionColor = Palette.Red;
         _lblDeviceConn.AppendText("● 离线 / 未连接\n");
         return;
       }
@@ -400,7 +400,7 @@ namespace BtPrintDemo {
         bool online = false;
         // A missing or unconvertible "online" value is treated as offline.
         try { online = Convert.ToBoolean(d["online"]); } catch { }
-        _lblDeviceConn.SelectionColor = online ? Color.FromArgb(18, 161, 80) : Color.FromArgb(226, 1, 3);
+        _lblDeviceConn.SelectionColor = online ? Color.FromArgb(18, 161, 80) : Palette.Red;
         _lblDeviceConn.AppendText("● ");
         _lblDeviceConn.SelectionColor = Palette.Text;
         _lblDeviceConn.AppendText((online ? "在线" : "离线") +

@@ -262,7 +262,7 @@ namespace BtPrintDemo
             bb.Size = new Size(S(348), S(116));
             // The button is right-aligned on the 1080 design width with a 32 margin: 1080 − 32 −
             // 348 = 700.
-            bb.Location = new Point(S(1080) - S(32) - S(348), S(32));
+            bb.Location = new Point(S(DESIGN_W) - S(32) - S(348), S(32));
             bb.Click += delegate { ShowCheckout(); };
             p.Controls.Add(bb);
             return p;
@@ -458,7 +458,7 @@ namespace BtPrintDemo
             _lblPayHint.AutoSize = false; _lblPayHint.TextAlign = ContentAlignment.MiddleRight;  // 靠右，设计稿 x=524 ~w=508
             _lblPayHint.Size = new Size(S(560), S(96));
             // The hint is right-aligned in the same way: 1080 − 32 − 560 = 488.
-            _lblPayHint.Location = new Point(S(1080) - S(32) - S(560), S(60));
+            _lblPayHint.Location = new Point(S(DESIGN_W) - S(32) - S(560), S(60));
             bottom.Controls.Add(_lblPayHint);
             RoundButton pb = _btnSubmit = new RoundButton(Lang.T("submit"), _s);
             pb.Font = new Font("Microsoft YaHei UI", 40f * _s, FontStyle.Bold, GraphicsUnit.Pixel);

@@ -136,7 +136,7 @@ namespace BtPrintDemo {
 				Control ctrl;
 				// Options are read only when they are a string[]. Any other shape leaves the combo
 				// with no items.
-				if(type=="select"){ ComboBox cb=MkCombo((idx%2==0)?tongLeft:tongRight,tongY,((idx%2==0)?tongLeft:tongRight)==tongLeft?tongInW:tongInW,new string[]{},S(46)); object ops; if(f.TryGetValue("options",out ops) && ops is string[]){ foreach(string o in(string[])ops) cb.Items.Add(o);} cb.SelectedItem=cur; ctrl=cb; }
+				if(type=="select"){ ComboBox cb=MkCombo((idx%2==0)?tongLeft:tongRight,tongY,tongInW,new string[]{},S(46)); object ops; if(f.TryGetValue("options",out ops) && ops is string[]){ foreach(string o in(string[])ops) cb.Items.Add(o);} cb.SelectedItem=cur; ctrl=cb; }
 				else { TextBox tb=MkInput((idx%2==0)?tongLeft:tongRight,tongY,tongInW); tb.Text=cur; if(type=="password") tb.UseSystemPasswordChar=true; ctrl=tb; }
 				// Controls are looked up by key. If two fields share a key, both are drawn, but
 				// only the later one stays in _tongControls.

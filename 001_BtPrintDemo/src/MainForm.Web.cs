@@ -140,7 +140,7 @@ namespace BtPrintDemo
             d["serverIp"] = WebServer.BestIP();
             d["serverPort"] = cp;
             d["serverUrl"] = "http://" + WebServer.BestIP() + ":" + cp;
-            d["discoveryPort"] = 19091;
+            d["discoveryPort"] = DiscoveryService.Port;
             d["clients"] = ClientRegistry.State();
             return Encoding.UTF8.GetString(WebServer.Json(d));
         }

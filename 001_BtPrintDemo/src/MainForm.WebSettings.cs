@@ -199,7 +199,7 @@ namespace BtPrintDemo
             int cp; if (!int.TryParse(Store.Get("WEB_PORT", "8080"), out cp)) cp = 8080;
             conn["serverPort"] = cp;
             conn["serverUrl"] = "http://" + WebServer.BestIP() + ":" + cp;
-            conn["discoveryPort"] = 19091;
+            conn["discoveryPort"] = DiscoveryService.Port;
             conn["clients"] = ClientRegistry.State();
             d["connection"] = conn;
             d["lang"] = Lang.Current;

@@ -302,10 +302,10 @@ namespace BtPrintDemo
                 _chkCustomerDisplayAds.Checked = _ads.CustomerDisplayEnabled;
             if (_numAdIdle != null)
                 _numAdIdle.Value = Math.Max(_numAdIdle.Minimum,
-                    Math.Min(_numAdIdle.Maximum, (decimal)_ads.IdleSeconds));
+                    Math.Min(_numAdIdle.Maximum, _ads.IdleSeconds));
             if (_numAdInterval != null)
                 _numAdInterval.Value = Math.Max(_numAdInterval.Minimum,
-                    Math.Min(_numAdInterval.Maximum, (decimal)_ads.IntervalSeconds));
+                    Math.Min(_numAdInterval.Maximum, _ads.IntervalSeconds));
             if (_cboAdFit != null)
                 _cboAdFit.SelectedIndex = _ads.FitMode == "cover" ? 1 : 0;
 

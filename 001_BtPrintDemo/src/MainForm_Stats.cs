@@ -28,7 +28,7 @@ namespace BtPrintDemo
             {
                 // Height is proportional to the hour's share of max and truncated to int. For
                 // example, with chartH 230, amount 50 and max 200, the height is 57.
-                int h = (int)((decimal)chartH * hours[i].Amount / max);
+                int h = (int)(chartH * hours[i].Amount / max);
                 // Hours with any sales get at least S(8), so a small amount stays visible next to
                 // a large peak.
                 if (hours[i].Amount > 0 && h < S(8)) h = S(8);

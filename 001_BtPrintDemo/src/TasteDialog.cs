@@ -67,7 +67,7 @@ namespace BtPrintDemo
                     Font = new Font("Microsoft YaHei UI", 28f, FontStyle.Bold, GraphicsUnit.Pixel),
                     BaseColor = Color.FromArgb(248, 249, 251),
                     TextColor = Palette.Text,
-                    BorderColor = Color.FromArgb(224, 227, 232),
+                    BorderColor = Palette.Line,
                     Radius = 14,
                     Size = new Size(bw, bh),
                     Location = new Point(28 + (i % cols) * (bw + gap), 130 + (i / cols) * (bh + gap))
@@ -83,8 +83,8 @@ namespace BtPrintDemo
             {
                 Font = new Font("Microsoft YaHei UI", 22f, FontStyle.Bold, GraphicsUnit.Pixel),
                 BaseColor = Color.White, TextColor = Palette.TextSub,
-                BorderColor = Color.FromArgb(224, 227, 232), Radius = 12,
-                Size = new Size((cols * bw + (cols - 1) * gap) - 0, 62),
+                BorderColor = Palette.Line, Radius = 12,
+                Size = new Size(cols * bw + (cols - 1) * gap, 62),
                 Location = new Point(28, cy)
             };
             btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
@@ -96,7 +96,7 @@ namespace BtPrintDemo
             base.OnPaint(e);
             // The form has no border, so a 1-pixel frame is drawn. Width - 1 keeps the right and
             // bottom edges inside the client area.
-            using (var p = new Pen(Color.FromArgb(224, 227, 232), 1))
+            using (var p = new Pen(Palette.Line, 1))
                 e.Graphics.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
         }
     }

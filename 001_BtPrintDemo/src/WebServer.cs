@@ -293,7 +293,7 @@ namespace BtPrintDemo
                     var rsp = new Dictionary<string, object>();
                     rsp["ok"] = true; rsp["token"] = tk;
                     rsp["host"] = BestIP() + ":" + _port;
-                    rsp["defaultPassword"] = Store.LoadPassword() == "123456";
+                    rsp["defaultPassword"] = Store.LoadPassword() == Store.DefaultPassword;
                     return Json(rsp);
                 }
                 else { var rsp = new Dictionary<string, object>(); rsp["ok"] = false; rsp["msg"] = "密码错误"; status = 401; return Json(rsp); }
