@@ -59,7 +59,7 @@ namespace CashierTerminal {
                 Bounds = new Rectangle(0, 0, 1366, 768);
             } else WindowState = FormWindowState.Maximized;
             MinimumSize = new Size(1024, 600); AutoScaleMode = AutoScaleMode.Dpi;
-            BackColor = Color.FromArgb(245, 246, 248); Font = new Font("Microsoft YaHei UI", 14f, FontStyle.Regular, GraphicsUnit.Pixel);
+            BackColor = CashierTheme.Page; Font = new Font("Microsoft YaHei UI", 14f, FontStyle.Regular, GraphicsUnit.Pixel);
             BuildUi();
             LoadMenu(); RefreshState(); RefreshCart(); CashierLocalization.Apply(this);
             // Polls state every 3000 ms. Every 10th tick, about 30 s, the menu is reloaded as
@@ -90,7 +90,7 @@ namespace CashierTerminal {
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = CashierTheme.Page };
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, _compact1366 ? 82 : 96)); root.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, _compact1366 ? 28 : 34)); Controls.Add(root);
 
-            var top = new GradientPanel { Dock = DockStyle.Fill, Color1 = Color.FromArgb(226, 1, 3), Color2 = Color.FromArgb(190, 0, 2) }; root.Controls.Add(top, 0, 0);
+            var top = new GradientPanel { Dock = DockStyle.Fill, Color1 = CashierTheme.Red, Color2 = CashierTheme.RedDark }; root.Controls.Add(top, 0, 0);
             var logo = new RoundedPanel { Left = 24, Top = 20, Width = 56, Height = 56, Radius = 16, FillColor = Color.White, BorderColor = Color.White };
             top.Controls.Add(logo);
             try { var icon = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Padding = new Padding(5), Image = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cashier-icon.png")) }; logo.Controls.Add(icon); }
@@ -204,7 +204,7 @@ namespace CashierTerminal {
             totalCard.Controls.Add(clear);
             var pay = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3, Padding = new Padding(0, 6, 0, 0) }; pay.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); pay.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); pay.RowStyles.Add(new RowStyle(SizeType.Percent, 45)); pay.RowStyles.Add(new RowStyle(SizeType.Percent, 45)); pay.RowStyles.Add(new RowStyle(SizeType.Absolute, 44)); stack.Controls.Add(pay, 0, 4);
             AddPay(pay, "现金收款", CashierTheme.Green, delegate { Checkout("现金"); }, 0, 0); AddPay(pay, "微信收款", Color.FromArgb(7, 193, 96), delegate { Checkout("微信支付"); }, 1, 0); AddPay(pay, "支付宝收款", CashierTheme.Blue, delegate { Checkout("支付宝"); }, 0, 1); AddPay(pay, "银行卡收款", Color.FromArgb(55, 65, 81), delegate { Checkout("银行卡"); }, 1, 1);
-            var unpaid = new RoundedButton { Text = "下单（暂不收款）", Dock = DockStyle.Fill, Margin = new Padding(0, 6, 0, 0), BaseColor = Color.FromArgb(245, 158, 11), HoverColor = Color.FromArgb(217, 119, 6), TextColor = Color.White, Radius = 12, Font = CashierTheme.Font(14, FontStyle.Bold) };
+            var unpaid = new RoundedButton { Text = "下单（暂不收款）", Dock = DockStyle.Fill, Margin = new Padding(0, 6, 0, 0), BaseColor = CashierTheme.Amber, HoverColor = Color.FromArgb(217, 119, 6), TextColor = Color.White, Radius = 12, Font = CashierTheme.Font(14, FontStyle.Bold) };
             unpaid.Click += delegate { Checkout("未收款 / 未结账", true); };
             pay.Controls.Add(unpaid, 0, 2); pay.SetColumnSpan(unpaid, 2);
         }

@@ -23,9 +23,9 @@ internal sealed class LoginForm : Form {
         MinimumSize = new Size(640, 500);
         MaximizeBox = false;
         FormBorderStyle = FormBorderStyle.FixedDialog;
-        BackColor = Color.FromArgb(245, 246, 248);
+        BackColor = CashierTheme.Page;
         Font = new Font("Microsoft YaHei UI", 14, FontStyle.Regular, GraphicsUnit.Pixel);
-        var title = new Panel { Dock = DockStyle.Top, Height = 105, BackColor = Color.FromArgb(226, 1, 3) };
+        var title = new Panel { Dock = DockStyle.Top, Height = 105, BackColor = CashierTheme.Red };
         Controls.Add(title);
         var logo = new Label { Text = "前台收银终端", ForeColor = Color.White, Font = new Font("Microsoft YaHei UI", 28, FontStyle.Bold, GraphicsUnit.Pixel), AutoSize = true, Location = new Point(30, 24) };
         title.Controls.Add(logo);
@@ -41,7 +41,7 @@ internal sealed class LoginForm : Form {
         AddLabel(card, "密码", 28, 188); _password = AddText(card, 28, 214, 100 + 377, ""); _password.UseSystemPasswordChar = true;
         _error = new Label { Left = 30, Top = 260, Width = 470, Height = 25, ForeColor = Color.FromArgb(198, 40, 40), Font = new Font("Microsoft YaHei UI", 13, FontStyle.Regular, GraphicsUnit.Pixel) };
         card.Controls.Add(_error);
-        _login = new Button { Text = "登录收银端", Left = 28, Top = 285, Width = 477, Height = 44, BackColor = Color.FromArgb(226, 1, 3), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Microsoft YaHei UI", 16, FontStyle.Bold, GraphicsUnit.Pixel) };
+        _login = new Button { Text = "登录收银端", Left = 28, Top = 285, Width = 477, Height = 44, BackColor = CashierTheme.Red, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Microsoft YaHei UI", 16, FontStyle.Bold, GraphicsUnit.Pixel) };
         _login.FlatAppearance.BorderSize = 0;
         _login.Click += delegate { DoLogin(); };
         card.Controls.Add(_login);

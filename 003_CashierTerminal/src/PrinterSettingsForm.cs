@@ -50,7 +50,7 @@ namespace CashierTerminal
             // area on each side.
             ClientSize = new Size(Math.Max(780, Math.Min(w, wa.Width - 24)), Math.Max(520, Math.Min(h, wa.Height - 24)));
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
-            AutoScaleMode = AutoScaleMode.Dpi; BackColor = Color.FromArgb(245, 246, 248);
+            AutoScaleMode = AutoScaleMode.Dpi; BackColor = CashierTheme.Page;
             Font = CashierTheme.Font(14);
 
             TableLayoutPanel root = new TableLayoutPanel();
